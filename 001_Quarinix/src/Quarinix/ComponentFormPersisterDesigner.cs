@@ -1,0 +1,30 @@
+using System.ComponentModel.Design;
+
+namespace Quarinix
+{
+    /// <summary>
+    /// Designer that only accepts a top-level Form as the root component of the design surface.
+    /// </summary>
+    class ComponentFormPersisterDesigner : ComponentDesigner
+    {
+        public override void Initialize(System.ComponentModel.IComponent component)
+        {
+            // Call base class's Initialize.
+            base.Initialize(component);
+
+            // Retrieve the designer host.
+            IDesignerHost host = (IDesignerHost)GetService(typeof(IDesignerHost));
+
+            // Retrieve the root component as a form.
+            System.Windows.Forms.Form f = (System.Windows.Forms.Form)host.RootComponent;
+
+            // If there is no form, throw an exception.
+            if (f == null)
+            {
+                // A root component that is not a Form gives null here, because the 'as' cast is
+                // not used; a non-Form root throws InvalidCastException on the cast above instead.
+                throw new Quarinix.Common.GXException("A Form host must be a top-level form.", null);
+            }
+        }
+    }
+}
