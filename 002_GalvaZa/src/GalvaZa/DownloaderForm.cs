@@ -388,7 +388,7 @@ namespace GalvaZa
                 if (CheckAvailableUpdatesQuiet)
                 {
                     IsAvailableUpdates = true;
-                    Close();
+                    BeginInvoke(new MethodInvoker(Close));
                     return;
                 }
 
@@ -410,7 +410,7 @@ namespace GalvaZa
                 }
                 else
                 {
-                    Close();
+                    BeginInvoke(new MethodInvoker(Close));
                 }
             }
             else
@@ -426,7 +426,7 @@ namespace GalvaZa
                             GalvaZa.Properties.Resources.ApplicationTitleTxt, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
 
-                Close();
+                BeginInvoke(new MethodInvoker(Close));
             }
         }
 

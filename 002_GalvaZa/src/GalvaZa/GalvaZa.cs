@@ -771,10 +771,10 @@ namespace GalvaZa {
             {
                 string workingDirectory = System.IO.Path.Combine(baseDir,
                     m_item.Guid.ToString());
-                GetItemFilePath(workingDirectory, m_item.UpdateFile.FileName);
+                string fileName = GetItemFilePath(workingDirectory, m_item.UpdateFile.FileName);
                 m_process = new Process();
                 m_process.StartInfo.WorkingDirectory = workingDirectory;
-                m_process.StartInfo.FileName = m_item.UpdateFile.FileName;
+                m_process.StartInfo.FileName = fileName;
                 m_process.Start();
                 m_process.WaitForExit();
                 return m_process.ExitCode;
@@ -818,11 +818,11 @@ namespace GalvaZa {
             }
             finally
             {
-                if (job != null)
+                if (job != null && Marshal.IsComObject(job))
                 {
                     Marshal.ReleaseComObject(job);
                 }
-                if (bitsManager != null)
+                if (bitsManager != null && Marshal.IsComObject(bitsManager))
                 {
                     Marshal.ReleaseComObject(bitsManager);
                 }
@@ -861,11 +861,11 @@ namespace GalvaZa {
             }
             finally
             {
-                if (job != null)
+                if (job != null && Marshal.IsComObject(job))
                 {
                     Marshal.ReleaseComObject(job);
                 }
-                if (bitsManager != null)
+                if (bitsManager != null && Marshal.IsComObject(bitsManager))
                 {
                     Marshal.ReleaseComObject(bitsManager);
                 }
@@ -904,11 +904,11 @@ namespace GalvaZa {
             }
             finally
             {
-                if (job != null)
+                if (job != null && Marshal.IsComObject(job))
                 {
                     Marshal.ReleaseComObject(job);
                 }
-                if (bitsManager != null)
+                if (bitsManager != null && Marshal.IsComObject(bitsManager))
                 {
                     Marshal.ReleaseComObject(bitsManager);
                 }
@@ -947,11 +947,11 @@ namespace GalvaZa {
             }
             finally
             {
-                if (job != null)
+                if (job != null && Marshal.IsComObject(job))
                 {
                     Marshal.ReleaseComObject(job);
                 }
-                if (bitsManager != null)
+                if (bitsManager != null && Marshal.IsComObject(bitsManager))
                 {
                     Marshal.ReleaseComObject(bitsManager);
                 }
@@ -988,11 +988,11 @@ namespace GalvaZa {
             }
             finally
             {
-                if (job != null)
+                if (job != null && Marshal.IsComObject(job))
                 {
                     Marshal.ReleaseComObject(job);
                 }
-                if (bitsManager != null)
+                if (bitsManager != null && Marshal.IsComObject(bitsManager))
                 {
                     Marshal.ReleaseComObject(bitsManager);
                 }
@@ -1026,11 +1026,11 @@ namespace GalvaZa {
             }
             finally
             {
-                if (job != null)
+                if (job != null && Marshal.IsComObject(job))
                 {
                     Marshal.ReleaseComObject(job);
                 }
-                if (bitsManager != null)
+                if (bitsManager != null && Marshal.IsComObject(bitsManager))
                 {
                     Marshal.ReleaseComObject(bitsManager);
                 }
@@ -1112,7 +1112,9 @@ namespace GalvaZa {
             double num = 0.0;
             double num2 = 0.0;
             double num3 = 0.0;
-            foreach (UpdateFileInfo info in UpdateResourceFiles)
+            List<UpdateFileInfo> files = new List<UpdateFileInfo>(UpdateResourceFiles);
+            files.Insert(0, UpdateFile);
+            foreach (UpdateFileInfo info in files)
             {
                 num += info.BytesTotal;
                 num2 += (double)info.BytesTransferred;
@@ -1124,13 +1126,13 @@ namespace GalvaZa {
             double num4 = (num == 0.0) ? 0.0 : (num2 / num);
             if (num4 != 1.0)
             {
-                num4 *= 100 / UpdateResourceFiles.Count;
+                num4 *= 100 / files.Count;
             }
             else
             {
                 num4 = 0.0;
             }
-            num4 += (double)((num3 * 100.0) / UpdateResourceFiles.Count);
+            num4 += (double)((num3 * 100.0) / files.Count);
             return Convert.ToInt32(num4);
         }
     }

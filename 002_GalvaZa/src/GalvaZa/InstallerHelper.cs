@@ -8,13 +8,12 @@ namespace GalvaZa
         private Installer m_Installer;
 
         /// <summary>
-        /// Creates the Windows Installer COM object from its ProgID. This throws if the ProgID is
+        /// Creates the Windows Installer object from its ProgID. This throws if the ProgID is
         /// not registered.
         /// </summary>
         public InstallerHelper()
         {
-            Type type = Type.GetTypeFromProgID("WindowsInstaller.Installer");
-            object installer = Activator.CreateInstance(type);
+            object installer = Microsoft.VisualBasic.Interaction.CreateObject("WindowsInstaller.Installer", "");
             m_Installer = (Installer)installer;
         }
 

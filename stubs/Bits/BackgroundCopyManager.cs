@@ -1,0 +1,261 @@
+// Stand-in for the Windows BITS service (Background Intelligent Transfer Service), which can't be
+// had here. Jobs live in this process: after Resume a job downloads its one file from an http(s)
+// URL or a local path on a thread of its own into a temporary file beside the destination;
+// Suspend pauses it, Resume goes on from where it stopped, Cancel drops it with its partial file,
+// and Complete puts the finished file at its destination.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Runtime.InteropServices;
+using System.Threading;
+
+namespace Bits
+{
+	class BackgroundCopyManager : IBackgroundCopyManager
+	{
+		private static readonly Dictionary<Guid, BackgroundCopyJob> s_jobs = new Dictionary<Guid, BackgroundCopyJob>();
+
+		public void CreateJob(string DisplayName, BG_JOB_TYPE Type, out Guid pJobId, out IBackgroundCopyJob ppJob)
+		{
+			pJobId = Guid.NewGuid();
+			BackgroundCopyJob job = new BackgroundCopyJob();
+			lock (s_jobs)
+			{
+				s_jobs[pJobId] = job;
+			}
+			ppJob = job;
+		}
+
+		public void GetJob(ref Guid jobID, out IBackgroundCopyJob ppJob)
+		{
+			BackgroundCopyJob job;
+			lock (s_jobs)
+			{
+				if (!s_jobs.TryGetValue(jobID, out job))
+				{
+					// BG_E_NOT_FOUND
+					throw new COMException("The requested job was not found.", unchecked((int)0x80200001));
+				}
+			}
+			ppJob = job;
+		}
+	}
+
+	class BackgroundCopyJob : IBackgroundCopyJob
+	{
+		private readonly object m_lock = new object();
+		private string m_remote;
+		private string m_local;
+		private BG_JOB_STATE m_state = BG_JOB_STATE.BG_JOB_STATE_SUSPENDED;
+		private ulong m_total = ulong.MaxValue;
+		private ulong m_transferred;
+		// Each Resume, Suspend and Cancel starts a new generation; a transfer thread of an older
+		// one stops at its next block.
+		private int m_generation;
+		private Thread m_thread;
+		private bool m_running;
+
+		private string TempName
+		{
+			get { return m_local + ".bits.tmp"; }
+		}
+
+		public void AddFile(string RemoteUrl, string LocalName)
+		{
+			m_remote = RemoteUrl;
+			m_local = LocalName;
+		}
+
+		public void SetDescription(string Val)
+		{
+		}
+
+		public void GetState(out BG_JOB_STATE pVal)
+		{
+			lock (m_lock)
+			{
+				pVal = m_state;
+			}
+		}
+
+		public void GetProgress(out _BG_JOB_PROGRESS pVal)
+		{
+			lock (m_lock)
+			{
+				pVal.BytesTotal = m_total;
+				pVal.BytesTransferred = m_transferred;
+				pVal.FilesTotal = 1;
+				pVal.FilesTransferred = (m_state == BG_JOB_STATE.BG_JOB_STATE_TRANSFERRED || m_state == BG_JOB_STATE.BG_JOB_STATE_ACKNOWLEDGED) ? 1u : 0u;
+			}
+		}
+
+		public void Resume()
+		{
+			lock (m_lock)
+			{
+				if (m_state != BG_JOB_STATE.BG_JOB_STATE_SUSPENDED && m_state != BG_JOB_STATE.BG_JOB_STATE_ERROR)
+				{
+					return;
+				}
+				m_state = BG_JOB_STATE.BG_JOB_STATE_QUEUED;
+				int generation = ++m_generation;
+				Thread previous = m_thread;
+				m_running = true;
+				m_thread = new Thread(delegate()
+				{
+					if (previous != null)
+					{
+						previous.Join();
+					}
+					Transfer(generation);
+				});
+				m_thread.IsBackground = true;
+				m_thread.Start();
+			}
+		}
+
+		public void Suspend()
+		{
+			lock (m_lock)
+			{
+				++m_generation;
+				m_state = BG_JOB_STATE.BG_JOB_STATE_SUSPENDED;
+			}
+		}
+
+		public void Cancel()
+		{
+			lock (m_lock)
+			{
+				++m_generation;
+				m_state = BG_JOB_STATE.BG_JOB_STATE_CANCELLED;
+				if (!m_running)
+				{
+					File.Delete(TempName);
+				}
+			}
+		}
+
+		public void Complete()
+		{
+			lock (m_lock)
+			{
+				if (m_state != BG_JOB_STATE.BG_JOB_STATE_TRANSFERRED)
+				{
+					throw new COMException("The job is not transferred.", unchecked((int)0x80200007));
+				}
+				File.Delete(m_local);
+				File.Move(TempName, m_local);
+				m_state = BG_JOB_STATE.BG_JOB_STATE_ACKNOWLEDGED;
+			}
+		}
+
+		private void Transfer(int generation)
+		{
+			try
+			{
+				SetState(generation, BG_JOB_STATE.BG_JOB_STATE_CONNECTING);
+				ulong offset;
+				lock (m_lock)
+				{
+					offset = m_transferred;
+				}
+				long length;
+				using (Stream source = OpenSource(ref offset, out length))
+				using (FileStream target = new FileStream(TempName, offset == 0 ? FileMode.Create : FileMode.Append, FileAccess.Write))
+				{
+					lock (m_lock)
+					{
+						if (generation != m_generation)
+						{
+							return;
+						}
+						m_transferred = offset;
+						m_total = length < 0 ? ulong.MaxValue : offset + (ulong)length;
+						m_state = BG_JOB_STATE.BG_JOB_STATE_TRANSFERRING;
+					}
+					byte[] buffer = new byte[65536];
+					int count;
+					while ((count = source.Read(buffer, 0, buffer.Length)) > 0)
+					{
+						lock (m_lock)
+						{
+							if (generation != m_generation)
+							{
+								return;
+							}
+							target.Write(buffer, 0, count);
+							m_transferred += (ulong)count;
+						}
+					}
+				}
+				lock (m_lock)
+				{
+					if (generation == m_generation)
+					{
+						m_total = m_transferred;
+						m_state = BG_JOB_STATE.BG_JOB_STATE_TRANSFERRED;
+					}
+				}
+			}
+			catch (Exception)
+			{
+				SetState(generation, BG_JOB_STATE.BG_JOB_STATE_ERROR);
+			}
+			finally
+			{
+				lock (m_lock)
+				{
+					if (generation == m_generation || m_state == BG_JOB_STATE.BG_JOB_STATE_CANCELLED)
+					{
+						m_running = false;
+					}
+					if (m_state == BG_JOB_STATE.BG_JOB_STATE_CANCELLED)
+					{
+						File.Delete(TempName);
+					}
+				}
+			}
+		}
+
+		/// <summary>
+		/// Opens the remote file at offset; offset falls back to 0 when the server sends the whole
+		/// file. length is what remains, or -1 when unknown.
+		/// </summary>
+		private Stream OpenSource(ref ulong offset, out long length)
+		{
+			Uri uri;
+			if (Uri.TryCreate(m_remote, UriKind.Absolute, out uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
+			{
+				HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
+				if (offset > 0)
+				{
+					request.AddRange((long)offset);
+				}
+				HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+				if (response.StatusCode != HttpStatusCode.PartialContent)
+				{
+					offset = 0;
+				}
+				length = response.ContentLength;
+				return response.GetResponseStream();
+			}
+			FileStream file = File.OpenRead(uri != null && uri.IsFile ? uri.LocalPath : m_remote);
+			file.Seek((long)offset, SeekOrigin.Begin);
+			length = file.Length - (long)offset;
+			return file;
+		}
+
+		private void SetState(int generation, BG_JOB_STATE state)
+		{
+			lock (m_lock)
+			{
+				if (generation == m_generation)
+				{
+					m_state = state;
+				}
+			}
+		}
+	}
+}
