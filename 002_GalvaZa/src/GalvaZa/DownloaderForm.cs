@@ -34,6 +34,7 @@ namespace GalvaZa
         public bool WaitForEnd;
         
         private bool m_OpenHide = true;
+        private bool m_loaded;
         public bool m_bRestarted;
 
         public bool CheckAvailableUpdates;
@@ -282,6 +283,13 @@ namespace GalvaZa
 
         private void DownloaderForm_Load(object sender, EventArgs e)
         {
+            // Mono recreates the window when ShowInTaskbar changes and raises Load again for it.
+            if (m_loaded)
+            {
+                return;
+            }
+            m_loaded = true;
+
             // An explicit availability check shows the window at once so the outcome is visible.
             if (CheckAvailableUpdates)
             {
