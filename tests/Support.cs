@@ -218,5 +218,24 @@ namespace Tests
             }
             Assert.True(DateTime.Now <= deadline, "the program did not end within a minute");
         }
+
+        /// <summary>
+        /// Clicks the button of form (or of a control on it) whose text, without '&amp;', is text.
+        /// </summary>
+        public static bool Click(Control form, string text)
+        {
+            foreach (Control control in form.Controls)
+            {
+                if ((control is Button && control.Text.Replace("&", "") == text) || Click(control, text))
+                {
+                    if (control is Button)
+                    {
+                        ((Button)control).PerformClick();
+                    }
+                    return true;
+                }
+            }
+            return false;
+        }
     }
 }

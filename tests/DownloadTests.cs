@@ -1,0 +1,207 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using GalvaZa;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// Downloads and installations: the jobs from Yes to a finished update, and their error paths.
+    /// </summary>
+    public class DownloadTests
+    {
+        [Fact]
+        public void InstallNamedApplicationInstallsItTheFirstTimeWithoutAQuestion()
+        {
+            using (UpdateServer server = new UpdateServer())
+            {
+                Machine.Prepare(server, null);
+                Assert.Equal(0, Machine.RunGalvaZa("/install Demo App"));
+                Assert.Equal("1.1.0", Machine.InstalledVersion());
+            }
+        }
+
+        [Fact]
+        public void RestartUpdatesWithoutAQuestion()
+        {
+            using (UpdateServer server = new UpdateServer())
+            {
+                Machine.Prepare(server, "1.0.0");
+                Assert.Equal(0, Machine.RunGalvaZa("/restart"));
+                Assert.Equal("1.1.0", Machine.InstalledVersion());
+            }
+        }
+
+        [Fact]
+        public void SuspendPausesTheDownloadsAndResumeFinishesThem()
+        {
+            using (UpdateServer server = new UpdateServer())
+            {
+                Machine.Prepare(server, "1.0.0");
+                server.DelayPerBlock = 300;
+                UpdateList updates = new UpdateList();
+                Assert.True(updates.Load(server.Url + "updates.xml"));
+                WorkList works = WorkList.CreateFromUpdateList(updates);
+                WorkListProcessor processor = new WorkListProcessor(works, Machine.WorkDirectory);
+                bool elevation = false;
+                Assert.True(processor.PollUpdateTasks(ref elevation));
+                processor.SuspendDownloads();
+                Thread.Sleep(500);
+                Assert.True(processor.PollUpdateTasks(ref elevation));
+                Assert.True(processor.IsSuspended());
+                ulong transferred = works.List[0].UpdateFile.BytesTransferred;
+                Thread.Sleep(1000);
+                Assert.True(processor.PollUpdateTasks(ref elevation));
+                Assert.Equal(transferred, works.List[0].UpdateFile.BytesTransferred);
+                Assert.Equal(WorkStatus.Suspended, works.List[0].Status);
+
+                processor.ResumeDownloads();
+                for (int i = 0; i < 100 && !processor.AllLoaded; i++)
+                {
+                    Thread.Sleep(100);
+                    Assert.True(processor.PollUpdateTasks(ref elevation));
+                }
+                Assert.Equal(WorkStatus.Loaded, works.List[0].Status);
+                Assert.Equal(100, works.List[0].GetProgress());
+                string folder = Path.Combine(Machine.WorkDirectory, works.List[0].Guid.ToString());
+                Assert.Equal(server.Files["DemoSetup.exe"], File.ReadAllBytes(Path.Combine(folder, "DemoSetup.exe")));
+                Assert.Equal(server.Files["setup.ini"], File.ReadAllBytes(Path.Combine(folder, "setup.ini")));
+            }
+        }
+
+        [Fact]
+        public void CancelUpdatesCancelsTheDownloadsRemovesTheFilesAndEndsWith1602()
+        {
+            using (UpdateServer server = new UpdateServer())
+            {
+                Machine.Prepare(server, "1.0.0");
+                server.DelayPerBlock = 1000;
+                DownloaderForm dlg = new DownloaderForm();
+                dlg.InstalledApps = new[] { "demo app" };
+                dlg.WaitForEnd = true;
+                bool visible = false;
+                Machine.Run(dlg, delegate(Form form)
+                {
+                    if (form == dlg && Loading(dlg) && !Application.OpenForms.OfType<Form>().Any(f => f != dlg))
+                    {
+                        visible = dlg.Visible;
+                        Machine.Click(dlg, "Cancel Updates");
+                    }
+                    else if (form != dlg)
+                    {
+                        Machine.Click(form, "Yes");
+                    }
+                });
+                Assert.True(visible, "with /wait the window stays visible");
+                Assert.Equal(1602, dlg.m_processor.ErrorInfo.ProcessExitCode);
+                Assert.Empty(Directory.GetFileSystemEntries(Machine.WorkDirectory));
+                Assert.Equal("1.0.0", Machine.InstalledVersion());
+            }
+        }
+
+        [Fact]
+        public void TrayExitSavesTheListAndTheNextStartResumesIt()
+        {
+            using (UpdateServer server = new UpdateServer())
+            {
+                Machine.Prepare(server, "1.0.0");
+                server.DelayPerBlock = 500;
+                DownloaderForm dlg = new DownloaderForm();
+                dlg.InstalledApps = new[] { "Demo App" };
+                ToolStripMenuItem exit = (ToolStripMenuItem)typeof(DownloaderForm)
+                    .GetField("ExitMenuItem", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dlg);
+                Machine.Run(dlg, delegate(Form form)
+                {
+                    if (form == dlg && Loading(dlg) && !Application.OpenForms.OfType<Form>().Any(f => f != dlg))
+                    {
+                        exit.PerformClick();
+                    }
+                    else if (form != dlg)
+                    {
+                        Machine.Click(form, "Yes");
+                    }
+                });
+                WorkList saved = new WorkList();
+                Assert.True(saved.LoadWorkList(Machine.WorkListFile));
+                Assert.NotEqual(Guid.Empty, saved.List.Single().UpdateFile.JobGuid);
+                Assert.Equal("1.0.0", Machine.InstalledVersion());
+
+                DownloaderForm next = new DownloaderForm();
+                Guid resumed = Guid.Empty;
+                Machine.Run(next, delegate(Form form)
+                {
+                    if (form is UpdatesForm && form.Visible)
+                    {
+                        form.DialogResult = DialogResult.Yes;
+                    }
+                    else if (form == next && next.m_processor != null && resumed == Guid.Empty && next.m_processor.WorkList.List.Count > 0)
+                    {
+                        resumed = next.m_processor.WorkList.List[0].UpdateFile.JobGuid;
+                    }
+                });
+                Assert.Equal(saved.List.Single().UpdateFile.JobGuid, resumed);
+                Assert.Null(next.m_processor.ErrorInfo);
+                Assert.Equal("1.1.0", Machine.InstalledVersion());
+            }
+        }
+
+        [Fact]
+        public void AFailedDownloadOpensErrorFormAndDropsTheItem()
+        {
+            using (UpdateServer server = new UpdateServer())
+            {
+                Machine.Prepare(server, "1.0.0");
+                server.UpdateList = server.UpdateList.Replace("DemoSetup.exe", "missing.exe").Replace("<Resource url=\"" + server.Url + "setup.ini\" />", "");
+                DownloaderForm dlg = new DownloaderForm();
+                dlg.InstalledApps = new[] { "Demo App" };
+                string error = null;
+                Machine.Run(dlg, delegate(Form form)
+                {
+                    if (form is ErrorForm && form.Visible)
+                    {
+                        error = form.Controls.OfType<TextBox>().Single().Text;
+                        form.Close();
+                    }
+                });
+                Assert.Equal("Demo App" + Environment.NewLine + "Failed to download file.", error);
+                Assert.Empty(dlg.m_processor.WorkList.List);
+                Assert.False(File.Exists(Machine.WorkListFile));
+                Assert.Empty(Directory.GetFileSystemEntries(Machine.WorkDirectory));
+            }
+        }
+
+        [Fact]
+        public void AnInstallerThatFailsIsReportedAndDropped()
+        {
+            using (UpdateServer server = new UpdateServer(3))
+            {
+                Machine.Prepare(server, "1.0.0");
+                DownloaderForm dlg = new DownloaderForm();
+                dlg.InstalledApps = new[] { "Demo App" };
+                string error = null;
+                Machine.Run(dlg, delegate(Form form)
+                {
+                    if (form is ErrorForm && form.Visible)
+                    {
+                        error = form.Controls.OfType<TextBox>().Single().Text;
+                        form.Close();
+                    }
+                });
+                Assert.Equal("Demo App" + Environment.NewLine + "Installer returned 3", error);
+                Assert.Equal(3, dlg.m_processor.ErrorInfo.ProcessExitCode);
+                Assert.False(File.Exists(Machine.WorkListFile));
+                Assert.Equal("1.0.0", Machine.InstalledVersion());
+            }
+        }
+
+        private static bool Loading(DownloaderForm dlg)
+        {
+            return dlg.m_processor != null && dlg.m_processor.WorkList.List.Count > 0
+                && dlg.m_processor.WorkList.List[0].UpdateFile.Status == WorkStatus.Loading;
+        }
+    }
+}
