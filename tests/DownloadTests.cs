@@ -158,15 +158,7 @@ namespace Tests
                 server.UpdateList = server.UpdateList.Replace("DemoSetup.exe", "missing.exe").Replace("<Resource url=\"" + server.Url + "setup.ini\" />", "");
                 DownloaderForm dlg = new DownloaderForm();
                 dlg.InstalledApps = new[] { "Demo App" };
-                string error = null;
-                Machine.Run(dlg, delegate(Form form)
-                {
-                    if (form is ErrorForm && form.Visible)
-                    {
-                        error = form.Controls.OfType<TextBox>().Single().Text;
-                        form.Close();
-                    }
-                });
+                string error = RunReadingError(dlg);
                 Assert.Equal("Demo App" + Environment.NewLine + "Failed to download file.", error);
                 Assert.Empty(dlg.m_processor.WorkList.List);
                 Assert.False(File.Exists(Machine.WorkListFile));
@@ -182,20 +174,29 @@ namespace Tests
                 Machine.Prepare(server, "1.0.0");
                 DownloaderForm dlg = new DownloaderForm();
                 dlg.InstalledApps = new[] { "Demo App" };
-                string error = null;
-                Machine.Run(dlg, delegate(Form form)
-                {
-                    if (form is ErrorForm && form.Visible)
-                    {
-                        error = form.Controls.OfType<TextBox>().Single().Text;
-                        form.Close();
-                    }
-                });
+                string error = RunReadingError(dlg);
                 Assert.Equal("Demo App" + Environment.NewLine + "Installer returned 3", error);
                 Assert.Equal(3, dlg.m_processor.ErrorInfo.ProcessExitCode);
                 Assert.False(File.Exists(Machine.WorkListFile));
                 Assert.Equal("1.0.0", Machine.InstalledVersion());
             }
+        }
+
+        /// <summary>
+        /// Runs the program and returns what ErrorForm showed, closing it; null when it did not open.
+        /// </summary>
+        private static string RunReadingError(DownloaderForm dlg)
+        {
+            string error = null;
+            Machine.Run(dlg, delegate(Form form)
+            {
+                if (form is ErrorForm && form.Visible)
+                {
+                    error = form.Controls.OfType<TextBox>().Single().Text;
+                    form.Close();
+                }
+            });
+            return error;
         }
 
         private static bool Loading(DownloaderForm dlg)

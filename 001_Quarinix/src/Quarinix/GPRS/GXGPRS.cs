@@ -50,9 +50,8 @@ namespace Quarinix.GPRS
             {
                 throw new System.ObjectDisposedException("GXGPRS");
             }
-            // m_base points to a cell holding the interface address as a 32-bit int, so this
-            // dereference truncates the address on a 64-bit process.
-            return (QuarinixGPRSLib.IGXGPRS2*)(void*)(nint)(*(int*)m_base);
+            // m_base points to a cell holding the interface address at pointer width.
+            return (QuarinixGPRSLib.IGXGPRS2*)(void*)(*(nint*)m_base);
         }
 
         [System.ComponentModel.Description("GXGPRS component sends received data through this method.")]
