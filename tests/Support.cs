@@ -19,6 +19,10 @@ namespace Tests
     /// </summary>
     sealed class UpdateServer : IDisposable
     {
+        /// <summary>
+        /// The folder of the tests, where the build puts the programs they run.
+        /// </summary>
+        public static readonly string Bin = Path.GetDirectoryName(typeof(UpdateServer).Assembly.Location);
         public static readonly string Root = FindRoot();
         public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
         public int DelayPerBlock;
@@ -36,7 +40,7 @@ namespace Tests
             UpdateList = UpdateList.Replace("http://127.0.0.1:8000/", Url);
             Files["setup.ini"] = System.Text.Encoding.ASCII.GetBytes(
                 File.ReadAllText(Path.Combine(Root, "stubs/server/setup.ini")).Replace("ExitCode=0", "ExitCode=" + exitCode));
-            Files["DemoSetup.exe"] = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DemoSetup.exe"));
+            Files["DemoSetup.exe"] = File.ReadAllBytes(Path.Combine(Bin, "DemoSetup.exe"));
             m_listener.Prefixes.Add(Url);
             m_listener.Start();
             new Thread(Serve) { IsBackground = true }.Start();
@@ -88,7 +92,7 @@ namespace Tests
 
         private static string FindRoot()
         {
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            string dir = Bin;
             while (!File.Exists(Path.Combine(dir, "Quarinix.sln")))
             {
                 dir = Path.GetDirectoryName(dir.TrimEnd('/'));
@@ -153,7 +157,7 @@ namespace Tests
         public static int RunGalvaZa(string arguments)
         {
             System.Diagnostics.ProcessStartInfo start = new System.Diagnostics.ProcessStartInfo("mono",
-                "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GalvaZa.exe") + "\" " + arguments);
+                "\"" + Path.Combine(UpdateServer.Bin, "GalvaZa.exe") + "\" " + arguments);
             start.UseShellExecute = false;
             using (System.Diagnostics.Process process = System.Diagnostics.Process.Start(start))
             {
@@ -167,56 +171,72 @@ namespace Tests
         }
 
         /// <summary>
-        /// Runs form as Application.Run does in the program, calling answer on the form's thread
-        /// for every open form ten times a second (modal dialogs included), and closing
-        /// everything after a minute.
+        /// Runs form as Application.Run does in the program, with answer called for every open
+        /// form (see Answer), and closing everything after a minute.
         /// </summary>
         public static void Run(Form form, Action<Form> answer)
         {
             DateTime deadline = DateTime.Now.AddMinutes(1);
-            bool running = true;
-            MethodInvoker look = delegate
+            using (Answer(delegate(Form open)
             {
-                foreach (Form open in Application.OpenForms.Cast<Form>().ToArray())
+                if (DateTime.Now > deadline)
                 {
-                    if (DateTime.Now > deadline)
-                    {
-                        open.Close();
-                    }
-                    else
-                    {
-                        answer(open);
-                    }
+                    open.Close();
                 }
-            };
-            Thread watcher = new Thread(delegate()
-            {
-                while (running)
+                else
                 {
-                    Thread.Sleep(100);
-                    try
-                    {
-                        if (form.IsHandleCreated && !form.IsDisposed)
-                        {
-                            form.BeginInvoke(look);
-                        }
-                    }
-                    catch (InvalidOperationException)
-                    {
-                    }
+                    answer(open);
                 }
-            });
-            watcher.IsBackground = true;
-            watcher.Start();
-            try
+            }))
             {
                 Application.Run(form);
             }
-            finally
-            {
-                running = false;
-            }
             Assert.True(DateTime.Now <= deadline, "the program did not end within a minute");
+        }
+
+        /// <summary>
+        /// Calls answer on each open form's own thread ten times a second, so that a test can
+        /// answer the dialogs the code under test shows, until disposed.
+        /// </summary>
+        public static IDisposable Answer(Action<Form> answer)
+        {
+            return new Answerer(answer);
+        }
+
+        private sealed class Answerer : IDisposable
+        {
+            private volatile bool m_running = true;
+
+            public Answerer(Action<Form> answer)
+            {
+                Thread watcher = new Thread(delegate()
+                {
+                    while (m_running)
+                    {
+                        Thread.Sleep(100);
+                        try
+                        {
+                            foreach (Form open in Application.OpenForms.Cast<Form>().ToArray())
+                            {
+                                if (open.IsHandleCreated && !open.IsDisposed)
+                                {
+                                    open.BeginInvoke(new MethodInvoker(delegate { if (m_running && !open.IsDisposed) answer(open); }));
+                                }
+                            }
+                        }
+                        catch (InvalidOperationException)
+                        {
+                        }
+                    }
+                });
+                watcher.IsBackground = true;
+                watcher.Start();
+            }
+
+            public void Dispose()
+            {
+                m_running = false;
+            }
         }
 
         /// <summary>

@@ -8,4 +8,4 @@ registry=$(mktemp -d)
 trap 'rm -rf "$registry"' EXIT
 MONO_IOMAP=all MONO_REGISTRY_PATH="$registry" xvfb-run -a mono \
   "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
-  tests/bin/Debug/net48/Tests.dll -noshadow "$@"
+  tests/bin/Debug/net48/Tests.dll -noshadow -noappdomain "$@"
