@@ -26,6 +26,7 @@ namespace Tests
         public static readonly string Root = FindRoot();
         public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
         public int DelayPerBlock;
+        public readonly BlockingQueue<string> Requests = new BlockingQueue<string>();
         public readonly string Url;
         private readonly HttpListener m_listener = new HttpListener();
 
@@ -62,6 +63,7 @@ namespace Tests
                 ThreadPool.QueueUserWorkItem(delegate
                 {
                     byte[] data;
+                    Requests.Add(context.Request.Url.AbsolutePath);
                     try
                     {
                         if (!Files.TryGetValue(context.Request.Url.AbsolutePath.TrimStart('/'), out data))
