@@ -86,11 +86,15 @@ namespace Tests
             using (DesignSurface surface = new DesignSurface(typeof(Form)))
             {
                 IDesignerHost host = (IDesignerHost)surface.GetService(typeof(IDesignerHost));
-                IComponent component = host.CreateComponent(typeof(GXGPRS));
-                DesignerVerbCollection verbs = host.GetDesigner(component).Verbs;
-                Assert.Equal(new[] { "About...", "Properties...", "Check for updates..." }, verbs.Cast<DesignerVerb>().Select(v => v.Text).ToArray());
-                verbs.Cast<DesignerVerb>().Single(v => v.Text == verbText).Invoke();
-                return component;
+                // Mono's surface leaves its root form open: it is closed here.
+                using ((Form)host.RootComponent)
+                {
+                    IComponent component = host.CreateComponent(typeof(GXGPRS));
+                    DesignerVerbCollection verbs = host.GetDesigner(component).Verbs;
+                    Assert.Equal(new[] { "About...", "Properties...", "Check for updates..." }, verbs.Cast<DesignerVerb>().Select(v => v.Text).ToArray());
+                    verbs.Cast<DesignerVerb>().Single(v => v.Text == verbText).Invoke();
+                    return component;
+                }
             }
         }
     }

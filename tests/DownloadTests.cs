@@ -86,7 +86,7 @@ namespace Tests
                 bool visible = false;
                 Machine.Run(dlg, delegate(Form form)
                 {
-                    if (form == dlg && Loading(dlg) && !Application.OpenForms.OfType<Form>().Any(f => f != dlg))
+                    if (form == dlg && Loading(dlg))
                     {
                         visible = dlg.Visible;
                         Machine.Click(dlg, "Cancel Updates");
@@ -116,7 +116,7 @@ namespace Tests
                     .GetField("ExitMenuItem", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dlg);
                 Machine.Run(dlg, delegate(Form form)
                 {
-                    if (form == dlg && Loading(dlg) && !Application.OpenForms.OfType<Form>().Any(f => f != dlg))
+                    if (form == dlg && Loading(dlg))
                     {
                         exit.PerformClick();
                     }
@@ -199,9 +199,12 @@ namespace Tests
             return error;
         }
 
+        /// <summary>
+        /// True while the update downloads and no question is open.
+        /// </summary>
         private static bool Loading(DownloaderForm dlg)
         {
-            return dlg.m_processor != null && dlg.m_processor.WorkList.List.Count > 0
+            return !Application.OpenForms.OfType<Form>().Any(f => f != dlg && f.Visible) && dlg.m_processor != null && dlg.m_processor.WorkList.List.Count > 0
                 && dlg.m_processor.WorkList.List[0].UpdateFile.Status == WorkStatus.Loading;
         }
     }
