@@ -104,6 +104,43 @@ namespace Tests
         }
 
         [Fact]
+        public void HideHidesTheWindowAndTrayOpenShowsItAgain()
+        {
+            using (UpdateServer server = new UpdateServer())
+            {
+                Machine.Prepare(server, "1.0.0");
+                server.DelayPerBlock = 1000;
+                DownloaderForm dlg = new DownloaderForm();
+                dlg.InstalledApps = new[] { "Demo App" };
+                ToolStripMenuItem open = MenuItem(dlg, "OpenMenuItem");
+                int step = 0;
+                Machine.Run(dlg, delegate(Form form)
+                {
+                    if (form != dlg || !Loading(dlg))
+                    {
+                        return;
+                    }
+                    if (step == 0 && dlg.Visible)
+                    {
+                        Machine.Click(dlg, "Hide");
+                        step = 1;
+                    }
+                    else if (step == 1 && !dlg.Visible && open.Text == "Open")
+                    {
+                        open.PerformClick();
+                        step = 2;
+                    }
+                    else if (step == 2 && dlg.Visible && open.Text == "Hide")
+                    {
+                        step = 3;
+                    }
+                });
+                Assert.Equal(3, step);
+                Assert.Equal("1.1.0", Machine.InstalledVersion());
+            }
+        }
+
+        [Fact]
         public void TrayExitSavesTheListAndTheNextStartResumesIt()
         {
             using (UpdateServer server = new UpdateServer())
@@ -112,8 +149,7 @@ namespace Tests
                 server.DelayPerBlock = 500;
                 DownloaderForm dlg = new DownloaderForm();
                 dlg.InstalledApps = new[] { "Demo App" };
-                ToolStripMenuItem exit = (ToolStripMenuItem)typeof(DownloaderForm)
-                    .GetField("ExitMenuItem", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dlg);
+                ToolStripMenuItem exit = MenuItem(dlg, "ExitMenuItem");
                 Machine.Run(dlg, delegate(Form form)
                 {
                     if (form == dlg && Loading(dlg))
@@ -197,6 +233,11 @@ namespace Tests
                 }
             });
             return error;
+        }
+
+        private static ToolStripMenuItem MenuItem(DownloaderForm dlg, string name)
+        {
+            return (ToolStripMenuItem)typeof(DownloaderForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dlg);
         }
 
         /// <summary>
