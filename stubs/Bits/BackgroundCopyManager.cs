@@ -51,10 +51,10 @@ namespace Bits
 		private ulong m_total = ulong.MaxValue;
 		private ulong m_transferred;
 		// Each Resume, Suspend and Cancel starts a new generation; a transfer thread of an older
-		// one stops at its next block.
+		// one writes nothing more and ends at its next block.
 		private int m_generation;
-		private Thread m_thread;
-		private bool m_running;
+		// The temporary file that the transfer of the current generation writes.
+		private FileStream m_target;
 
 		private string TempName
 		{
@@ -100,18 +100,9 @@ namespace Bits
 				}
 				m_state = BG_JOB_STATE.BG_JOB_STATE_QUEUED;
 				int generation = ++m_generation;
-				Thread previous = m_thread;
-				m_running = true;
-				m_thread = new Thread(delegate()
-				{
-					if (previous != null)
-					{
-						previous.Join();
-					}
-					Transfer(generation);
-				});
-				m_thread.IsBackground = true;
-				m_thread.Start();
+				Thread thread = new Thread(delegate() { Transfer(generation); });
+				thread.IsBackground = true;
+				thread.Start();
 			}
 		}
 
@@ -120,6 +111,7 @@ namespace Bits
 			lock (m_lock)
 			{
 				++m_generation;
+				CloseTarget();
 				m_state = BG_JOB_STATE.BG_JOB_STATE_SUSPENDED;
 			}
 		}
@@ -129,8 +121,9 @@ namespace Bits
 			lock (m_lock)
 			{
 				++m_generation;
+				CloseTarget();
 				m_state = BG_JOB_STATE.BG_JOB_STATE_CANCELLED;
-				if (!m_running)
+				if (File.Exists(TempName))
 				{
 					File.Delete(TempName);
 				}
@@ -163,7 +156,6 @@ namespace Bits
 				}
 				long length;
 				using (Stream source = OpenSource(ref offset, out length))
-				using (FileStream target = new FileStream(TempName, offset == 0 ? FileMode.Create : FileMode.Append, FileAccess.Write))
 				{
 					lock (m_lock)
 					{
@@ -171,6 +163,7 @@ namespace Bits
 						{
 							return;
 						}
+						m_target = new FileStream(TempName, offset == 0 ? FileMode.Create : FileMode.Append, FileAccess.Write);
 						m_transferred = offset;
 						m_total = length < 0 ? ulong.MaxValue : offset + (ulong)length;
 						m_state = BG_JOB_STATE.BG_JOB_STATE_TRANSFERRING;
@@ -185,37 +178,16 @@ namespace Bits
 							{
 								return;
 							}
-							target.Write(buffer, 0, count);
+							m_target.Write(buffer, 0, count);
 							m_transferred += (ulong)count;
 						}
 					}
 				}
-				lock (m_lock)
-				{
-					if (generation == m_generation)
-					{
-						m_total = m_transferred;
-						m_state = BG_JOB_STATE.BG_JOB_STATE_TRANSFERRED;
-					}
-				}
+				SetState(generation, BG_JOB_STATE.BG_JOB_STATE_TRANSFERRED);
 			}
 			catch (Exception)
 			{
 				SetState(generation, BG_JOB_STATE.BG_JOB_STATE_ERROR);
-			}
-			finally
-			{
-				lock (m_lock)
-				{
-					if (generation == m_generation || m_state == BG_JOB_STATE.BG_JOB_STATE_CANCELLED)
-					{
-						m_running = false;
-					}
-					if (m_state == BG_JOB_STATE.BG_JOB_STATE_CANCELLED)
-					{
-						File.Delete(TempName);
-					}
-				}
 			}
 		}
 
@@ -247,14 +219,34 @@ namespace Bits
 			return file;
 		}
 
+		/// <summary>
+		/// Ends the transfer of the current generation with state; the temporary file is closed.
+		/// </summary>
 		private void SetState(int generation, BG_JOB_STATE state)
 		{
 			lock (m_lock)
 			{
 				if (generation == m_generation)
 				{
+					if (state == BG_JOB_STATE.BG_JOB_STATE_TRANSFERRED)
+					{
+						m_total = m_transferred;
+					}
+					if (state != BG_JOB_STATE.BG_JOB_STATE_CONNECTING)
+					{
+						CloseTarget();
+					}
 					m_state = state;
 				}
+			}
+		}
+
+		private void CloseTarget()
+		{
+			if (m_target != null)
+			{
+				m_target.Dispose();
+				m_target = null;
 			}
 		}
 	}
