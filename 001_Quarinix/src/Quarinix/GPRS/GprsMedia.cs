@@ -306,22 +306,25 @@ namespace Quarinix.GPRS
             IPEndPoint endPoint = ToEndPoint(receiver);
             try
             {
-                if (m_protocol == NetworkType.Tcp)
+                // The socket that is open decides, not Protocol, which may have changed since.
+                TcpClient client;
+                UdpClient udp;
+                lock (m_lock)
                 {
-                    TcpClient client;
-                    lock (m_lock)
-                    {
-                        m_clients.TryGetValue(endPoint.ToString(), out client);
-                    }
-                    if (client == null)
-                    {
-                        throw new GXException("No modem is connected from " + receiver, null);
-                    }
+                    udp = m_udp;
+                    m_clients.TryGetValue(endPoint.ToString(), out client);
+                }
+                if (udp != null)
+                {
+                    udp.Send(bytes, bytes.Length, endPoint);
+                }
+                else if (client != null)
+                {
                     client.GetStream().Write(bytes, 0, bytes.Length);
                 }
                 else
                 {
-                    m_udp.Send(bytes, bytes.Length, endPoint);
+                    throw new GXException("No modem is connected from " + receiver, null);
                 }
             }
             catch (Exception e) when (e is SocketException || e is System.IO.IOException || e is ObjectDisposedException)
