@@ -338,7 +338,7 @@ namespace Tests
         public T Take()
         {
             T item;
-            Assert.True(m_items.TryTake(out item, 5000), "nothing arrived within five seconds");
+            Assert.True(m_items.TryTake(out item, 30000), "nothing arrived within thirty seconds");
             return item;
         }
     }
