@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -32,11 +31,7 @@ namespace Tests
 
         public UpdateServer(int exitCode = 0)
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Url = "http://127.0.0.1:" + port + "/";
+            Url = "http://127.0.0.1:" + GprsTests.FreePort() + "/";
             Files["updates.xml"] = File.ReadAllBytes(Path.Combine(Root, "stubs/server/updates.xml"));
             UpdateList = UpdateList.Replace("http://127.0.0.1:8000/", Url);
             Files["setup.ini"] = System.Text.Encoding.ASCII.GetBytes(
