@@ -69,6 +69,17 @@ namespace Tests
         }
 
         [Fact]
+        public void TheFoldersOfTheProgramsPathAreNoOptions()
+        {
+            using (UpdateServer server = new UpdateServer())
+            {
+                Machine.Prepare(server, "1.0.0");
+                Directory.CreateDirectory(Path.Combine(UpdateServer.Bin, "checkQuiet"));
+                Assert.Equal(1, Machine.RunGalvaZa("/checkQuiet", "checkQuiet/../GalvaZa.exe"));
+            }
+        }
+
+        [Fact]
         public void YesDownloadsAndInstallsTheUpdateAndDeletesTheWorkList()
         {
             using (UpdateServer server = new UpdateServer())

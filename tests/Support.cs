@@ -149,12 +149,13 @@ namespace Tests
         }
 
         /// <summary>
-        /// Starts GalvaZa.exe as a user would and returns its exit code.
+        /// Starts GalvaZa.exe (by program, a path under the tests' folder) as a user would and
+        /// returns its exit code.
         /// </summary>
-        public static int RunGalvaZa(string arguments)
+        public static int RunGalvaZa(string arguments, string program = "GalvaZa.exe")
         {
             System.Diagnostics.ProcessStartInfo start = new System.Diagnostics.ProcessStartInfo("mono",
-                "\"" + Path.Combine(UpdateServer.Bin, "GalvaZa.exe") + "\" " + arguments);
+                "\"" + Path.Combine(UpdateServer.Bin, program) + "\" " + arguments);
             start.UseShellExecute = false;
             using (System.Diagnostics.Process process = System.Diagnostics.Process.Start(start))
             {

@@ -13,9 +13,9 @@ namespace GalvaZa
 		private static bool m_NeedElevatedRestart = false;
 
 		/// <summary>
-		/// Joins all arguments, including the executable path, and splits on '/' and '-'. Each
-		/// piece becomes a key up to its first space and a lowercased value after it. A path or
-		/// value containing '/' or '-' is split as well, and a repeated key makes Hashtable.Add
+		/// Joins the arguments after the executable path and splits them on '/' and '-'. Each
+		/// piece becomes a key up to its first space and a lowercased value after it. A value
+		/// containing '/' or '-' is split as well, and a repeated key makes Hashtable.Add
 		/// throw.
 		/// </summary>
 		private static Hashtable GetCommandLineParams()
@@ -24,7 +24,7 @@ namespace GalvaZa
 			string key = null;
 			string sValue = null;
 			string[] argsArray = Environment.GetCommandLineArgs();
-			sValue = String.Join(" ", argsArray);
+			sValue = String.Join(" ", argsArray, 1, argsArray.Length - 1);
 			char[] arrSep = new char[2] { '/', '-' };
 			argsArray = sValue.Split(arrSep);
 			foreach (string s in argsArray)
