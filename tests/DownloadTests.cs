@@ -146,13 +146,14 @@ namespace Tests
             using (UpdateServer server = new UpdateServer())
             {
                 Machine.Prepare(server, "1.0.0");
-                server.DelayPerBlock = 500;
+                // setup.ini (one block) is loaded while DemoSetup.exe (two blocks) still loads.
+                server.DelayPerBlock = 1500;
                 DownloaderForm dlg = new DownloaderForm();
                 dlg.InstalledApps = new[] { "Demo App" };
                 ToolStripMenuItem exit = MenuItem(dlg, "ExitMenuItem");
                 Machine.Run(dlg, delegate(Form form)
                 {
-                    if (form == dlg && Loading(dlg))
+                    if (form == dlg && Loading(dlg) && dlg.m_processor.WorkList.List[0].UpdateResourceFiles[0].Status == WorkStatus.Loaded)
                     {
                         exit.PerformClick();
                     }
@@ -163,25 +164,14 @@ namespace Tests
                 });
                 WorkList saved = new WorkList();
                 Assert.True(saved.LoadWorkList(Machine.WorkListFile));
-                Assert.NotEqual(Guid.Empty, saved.List.Single().UpdateFile.JobGuid);
+                Assert.Equal(WorkStatus.Loading, saved.List.Single().UpdateFile.Status);
+                Assert.Equal(WorkStatus.Loaded, saved.List.Single().UpdateResourceFiles[0].Status);
                 Assert.Equal("1.0.0", Machine.InstalledVersion());
 
-                DownloaderForm next = new DownloaderForm();
-                Guid resumed = Guid.Empty;
-                Machine.Run(next, delegate(Form form)
-                {
-                    if (form is UpdatesForm && form.Visible)
-                    {
-                        form.DialogResult = DialogResult.Yes;
-                    }
-                    else if (form == next && next.m_processor != null && resumed == Guid.Empty && next.m_processor.WorkList.List.Count > 0)
-                    {
-                        resumed = next.m_processor.WorkList.List[0].UpdateFile.JobGuid;
-                    }
-                });
-                Assert.Equal(saved.List.Single().UpdateFile.JobGuid, resumed);
-                Assert.Null(next.m_processor.ErrorInfo);
+                // The next start is a new process, which knows the downloads only from the saved list.
+                Assert.Equal(0, Machine.RunGalvaZa("/restart"));
                 Assert.Equal("1.1.0", Machine.InstalledVersion());
+                Assert.False(File.Exists(Machine.WorkListFile));
             }
         }
 

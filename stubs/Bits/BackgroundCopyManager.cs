@@ -1,8 +1,13 @@
 // Stand-in for the Windows BITS service (Background Intelligent Transfer Service), which can't be
-// had here. Jobs live in this process: after Resume a job downloads its one file from an http(s)
-// URL or a local path on a thread of its own into a temporary file beside the destination;
-// Suspend pauses it, Resume goes on from where it stopped, Cancel drops it with its partial file,
-// and Complete puts the finished file at its destination.
+// had here. After Resume a job downloads its one file from an http(s) URL or a local path on a
+// thread of its own into a temporary file beside the destination; Suspend pauses it, Resume goes
+// on from where it stopped, Cancel drops it with its partial file, and Complete puts the finished
+// file at its destination.
+// As the service's jobs do, a job outlives the process that made it: it is kept in a file of its
+// own (URL, local name, state) in the BITS folder under the common application data folder until
+// it is cancelled or completed, and GetJob in another process reads it from there. A job whose
+// process ended while it was queued or transferring comes back suspended, at the bytes its
+// partial file holds.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -19,7 +24,7 @@ namespace Bits
 		public void CreateJob(string DisplayName, BG_JOB_TYPE Type, out Guid pJobId, out IBackgroundCopyJob ppJob)
 		{
 			pJobId = Guid.NewGuid();
-			BackgroundCopyJob job = new BackgroundCopyJob();
+			BackgroundCopyJob job = new BackgroundCopyJob(pJobId);
 			lock (s_jobs)
 			{
 				s_jobs[pJobId] = job;
@@ -32,11 +37,12 @@ namespace Bits
 			BackgroundCopyJob job;
 			lock (s_jobs)
 			{
-				if (!s_jobs.TryGetValue(jobID, out job))
+				if (!s_jobs.TryGetValue(jobID, out job) && (job = BackgroundCopyJob.Load(jobID)) == null)
 				{
 					// BG_E_NOT_FOUND
 					throw new COMException("The requested job was not found.", unchecked((int)0x80200001));
 				}
+				s_jobs[jobID] = job;
 			}
 			ppJob = job;
 		}
@@ -44,7 +50,9 @@ namespace Bits
 
 	class BackgroundCopyJob : IBackgroundCopyJob
 	{
+		private static readonly string s_folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BITS");
 		private readonly object m_lock = new object();
+		private readonly string m_file;
 		private string m_remote;
 		private string m_local;
 		private BG_JOB_STATE m_state = BG_JOB_STATE.BG_JOB_STATE_SUSPENDED;
@@ -56,6 +64,49 @@ namespace Bits
 		// The temporary file that the transfer of the current generation writes.
 		private FileStream m_target;
 
+		public BackgroundCopyJob(Guid id)
+		{
+			m_file = Path.Combine(s_folder, id.ToString() + ".job");
+		}
+
+		/// <summary>
+		/// Reads the job that an earlier process kept; null when there is none.
+		/// </summary>
+		public static BackgroundCopyJob Load(Guid id)
+		{
+			BackgroundCopyJob job = new BackgroundCopyJob(id);
+			if (!File.Exists(job.m_file))
+			{
+				return null;
+			}
+			string[] lines = File.ReadAllLines(job.m_file);
+			job.m_remote = lines[0];
+			job.m_local = lines[1];
+			job.m_state = (BG_JOB_STATE)Enum.Parse(typeof(BG_JOB_STATE), lines[2]);
+			if (job.m_state <= BG_JOB_STATE.BG_JOB_STATE_TRANSFERRING)
+			{
+				job.m_state = BG_JOB_STATE.BG_JOB_STATE_SUSPENDED;
+			}
+			if (File.Exists(job.TempName))
+			{
+				job.m_transferred = (ulong)new FileInfo(job.TempName).Length;
+			}
+			if (job.m_state == BG_JOB_STATE.BG_JOB_STATE_TRANSFERRED)
+			{
+				job.m_total = job.m_transferred;
+			}
+			return job;
+		}
+
+		/// <summary>
+		/// Keeps the job, in its state now, for another process.
+		/// </summary>
+		private void Save()
+		{
+			Directory.CreateDirectory(s_folder);
+			File.WriteAllLines(m_file, new string[] { m_remote, m_local, m_state.ToString() });
+		}
+
 		private string TempName
 		{
 			get { return m_local + ".bits.tmp"; }
@@ -65,6 +116,7 @@ namespace Bits
 		{
 			m_remote = RemoteUrl;
 			m_local = LocalName;
+			Save();
 		}
 
 		public void SetDescription(string Val)
@@ -99,6 +151,7 @@ namespace Bits
 					return;
 				}
 				m_state = BG_JOB_STATE.BG_JOB_STATE_QUEUED;
+				Save();
 				int generation = ++m_generation;
 				Thread thread = new Thread(delegate() { Transfer(generation); });
 				thread.IsBackground = true;
@@ -113,6 +166,7 @@ namespace Bits
 				++m_generation;
 				CloseTarget();
 				m_state = BG_JOB_STATE.BG_JOB_STATE_SUSPENDED;
+				Save();
 			}
 		}
 
@@ -123,6 +177,7 @@ namespace Bits
 				++m_generation;
 				CloseTarget();
 				m_state = BG_JOB_STATE.BG_JOB_STATE_CANCELLED;
+				File.Delete(m_file);
 				if (File.Exists(TempName))
 				{
 					File.Delete(TempName);
@@ -141,6 +196,7 @@ namespace Bits
 				File.Delete(m_local);
 				File.Move(TempName, m_local);
 				m_state = BG_JOB_STATE.BG_JOB_STATE_ACKNOWLEDGED;
+				File.Delete(m_file);
 			}
 		}
 
@@ -237,6 +293,7 @@ namespace Bits
 						CloseTarget();
 					}
 					m_state = state;
+					Save();
 				}
 			}
 		}
