@@ -37,12 +37,16 @@ namespace Bits
 			BackgroundCopyJob job;
 			lock (s_jobs)
 			{
-				if (!s_jobs.TryGetValue(jobID, out job) && (job = BackgroundCopyJob.Load(jobID)) == null)
+				if (!s_jobs.TryGetValue(jobID, out job))
 				{
-					// BG_E_NOT_FOUND
-					throw new COMException("The requested job was not found.", unchecked((int)0x80200001));
+					job = BackgroundCopyJob.Load(jobID);
+					if (job == null)
+					{
+						// BG_E_NOT_FOUND
+						throw new COMException("The requested job was not found.", unchecked((int)0x80200001));
+					}
+					s_jobs[jobID] = job;
 				}
-				s_jobs[jobID] = job;
 			}
 			ppJob = job;
 		}
@@ -288,12 +292,13 @@ namespace Bits
 					{
 						m_total = m_transferred;
 					}
+					m_state = state;
+					// Connecting is read back as suspended, as the queued state that Resume saved.
 					if (state != BG_JOB_STATE.BG_JOB_STATE_CONNECTING)
 					{
 						CloseTarget();
+						Save();
 					}
-					m_state = state;
-					Save();
 				}
 			}
 		}
