@@ -208,10 +208,14 @@ namespace Bits
 		{
 			try
 			{
-				SetState(generation, BG_JOB_STATE.BG_JOB_STATE_CONNECTING);
 				ulong offset;
 				lock (m_lock)
 				{
+					// Not saved: it is read back as suspended, as the queued state that Resume saved.
+					if (generation == m_generation)
+					{
+						m_state = BG_JOB_STATE.BG_JOB_STATE_CONNECTING;
+					}
 					offset = m_transferred;
 				}
 				long length;
@@ -293,12 +297,8 @@ namespace Bits
 						m_total = m_transferred;
 					}
 					m_state = state;
-					// Connecting is read back as suspended, as the queued state that Resume saved.
-					if (state != BG_JOB_STATE.BG_JOB_STATE_CONNECTING)
-					{
-						CloseTarget();
-						Save();
-					}
+					CloseTarget();
+					Save();
 				}
 			}
 		}
