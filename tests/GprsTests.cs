@@ -324,7 +324,7 @@ namespace Tests
     }
 
     /// <summary>
-    /// What another thread hands over, taken within five seconds.
+    /// What another thread hands over, taken within thirty seconds.
     /// </summary>
     sealed class BlockingQueue<T>
     {
