@@ -43,12 +43,9 @@ namespace Tests
             {
                 Machine.Prepare(server, "1.0.0");
                 server.DelayPerBlock = 300;
-                UpdateList updates = new UpdateList();
-                Assert.True(updates.Load(server.Url + "updates.xml"));
-                WorkList works = WorkList.CreateFromUpdateList(updates);
-                WorkListProcessor processor = new WorkListProcessor(works, Machine.WorkDirectory);
+                WorkList works;
+                WorkListProcessor processor = BeginDownloads(server, out works);
                 bool elevation = false;
-                Assert.True(processor.PollUpdateTasks(ref elevation));
                 processor.SuspendDownloads();
                 Thread.Sleep(500);
                 Assert.True(processor.PollUpdateTasks(ref elevation));
@@ -71,6 +68,19 @@ namespace Tests
                 Assert.Equal(server.Files["DemoSetup.exe"], File.ReadAllBytes(Path.Combine(folder, "DemoSetup.exe")));
                 Assert.Equal(server.Files["setup.ini"], File.ReadAllBytes(Path.Combine(folder, "setup.ini")));
             }
+        }
+
+        [Fact]
+        public void ProgressWeighsTheUpdateFileAndEachResourceAlike()
+        {
+            WorkItem item = new WorkItem();
+            item.UpdateFile.BytesTotal = 100;
+            item.UpdateFile.BytesTransferred = 50;
+            Assert.Equal(50, item.GetProgress());
+
+            item.UpdateResourceFiles.Add(new UpdateFileInfo { BytesTotal = 100, BytesTransferred = 50 });
+            item.UpdateResourceFiles.Add(new UpdateFileInfo { BytesTotal = 100, BytesTransferred = 50 });
+            Assert.Equal(17, item.GetProgress());
         }
 
         [Fact]
@@ -176,6 +186,28 @@ namespace Tests
         }
 
         [Fact]
+        public void AResourceWhoseJobIsGoneAtTheNextStartIsLoadedAgainAndTheUpdateFileKeepsItsJob()
+        {
+            using (UpdateServer server = new UpdateServer())
+            {
+                Machine.Prepare(server, "1.0.0");
+                server.DelayPerBlock = 1000;
+                WorkList works;
+                BeginDownloads(server, out works).SuspendDownloads();
+                works.SaveWorkList(Machine.WorkListFile);
+                // setup.ini's job is cancelled while no GalvaZa runs.
+                Guid job = works.List[0].UpdateResourceFiles[0].JobGuid;
+                Assert.True(BITSHelper.CancelJob(ref job));
+
+                server.DelayPerBlock = 0;
+                Assert.Equal(0, Machine.RunGalvaZa("/restart"));
+                Assert.Equal("1.1.0", Machine.InstalledVersion());
+                // DemoSetup.exe's saved job was resumed and completed, and no other job was left in the queue.
+                Assert.Empty(Directory.GetFiles(Machine.JobFolder));
+            }
+        }
+
+        [Fact]
         public void AFailedDownloadOpensErrorFormAndDropsTheItem()
         {
             using (UpdateServer server = new UpdateServer())
@@ -223,6 +255,20 @@ namespace Tests
                 }
             });
             return error;
+        }
+
+        /// <summary>
+        /// Starts the downloads of the server's update list, as the program's first poll does.
+        /// </summary>
+        private static WorkListProcessor BeginDownloads(UpdateServer server, out WorkList works)
+        {
+            UpdateList updates = new UpdateList();
+            Assert.True(updates.Load(server.Url + "updates.xml"));
+            works = WorkList.CreateFromUpdateList(updates);
+            WorkListProcessor processor = new WorkListProcessor(works, Machine.WorkDirectory);
+            bool elevation = false;
+            Assert.True(processor.PollUpdateTasks(ref elevation));
+            return processor;
         }
 
         private static ToolStripMenuItem MenuItem(DownloaderForm dlg, string name)

@@ -108,10 +108,13 @@ namespace Tests
         public static readonly string WorkDirectory = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Quarinix", "GXAutoUpdate");
         public static readonly string WorkListFile = Path.Combine(WorkDirectory, "updates.xml");
+        // Where the BITS stand-in keeps its queue of jobs.
+        public static readonly string JobFolder = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BITS");
 
         /// <summary>
         /// Points GalvaZa at server, with Demo App installed at version (null: not installed),
-        /// and no work list left from an earlier run.
+        /// and no work list or download job left from an earlier run.
         /// </summary>
         public static void Prepare(UpdateServer server, string version)
         {
@@ -137,6 +140,10 @@ namespace Tests
             if (Directory.Exists(WorkDirectory))
             {
                 Directory.Delete(WorkDirectory, true);
+            }
+            if (Directory.Exists(JobFolder))
+            {
+                Directory.Delete(JobFolder, true);
             }
         }
 

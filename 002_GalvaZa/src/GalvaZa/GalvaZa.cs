@@ -550,7 +550,7 @@ namespace GalvaZa {
                     System.IO.Directory.CreateDirectory(destPath);
                 }
                 destPath = GetItemFilePath(destPath, task.Item.UpdateFile.FileName);
-                if (task.Item.Status == WorkStatus.NotLoaded)
+                if (task.Item.UpdateFile.Status == WorkStatus.NotLoaded)
                 {
                     BITSHelper.BeginDownload(task.Item.UpdateFile.Url, destPath, out empty);
                     task.Item.UpdateFile.Status = WorkStatus.Loading;
@@ -809,11 +809,19 @@ namespace GalvaZa {
             catch (COMException e)
             {
                 jobId = Guid.Empty;
+                if (job != null)
+                {
+                    job.Cancel();
+                }
                 throw e;
             }
             catch (Exception e)
             {
                 jobId = Guid.Empty;
+                if (job != null)
+                {
+                    job.Cancel();
+                }
                 throw e;
             }
             finally
@@ -1126,7 +1134,7 @@ namespace GalvaZa {
             double num4 = (num == 0.0) ? 0.0 : (num2 / num);
             if (num4 != 1.0)
             {
-                num4 *= 100 / files.Count;
+                num4 *= 100.0 / files.Count;
             }
             else
             {

@@ -261,50 +261,56 @@ namespace GalvaZa
 			XmlWriterSettings settings = new XmlWriterSettings();
 			settings.Indent = true;
 			XmlWriter writer = XmlWriter.Create(file,settings);
-			writer.WriteStartElement("WorkItems");
-			m_updated = DateTime.Now;
-			writer.WriteAttributeString("updated",m_updated.ToString(DateTimeFormatInfo.InvariantInfo));
-			foreach(WorkItem item in m_list)
+			try
 			{
-				writer.WriteStartElement("WorkItem");
-				writer.WriteAttributeString("guid",item.Guid.ToString());
-				writer.WriteAttributeString("applicationName", item.ApplicationName);
-				writer.WriteAttributeString("applicationGuid", item.ApplicationGuid.ToString());
-				writer.WriteAttributeString("fromVersion", item.FromVersion);
-				writer.WriteAttributeString("toVersion", item.ToVersion);
-				writer.WriteAttributeString("status", item.Status.ToString());
-				writer.WriteAttributeString("url", item.UpdateFile.Url);
-				writer.WriteAttributeString("file", item.UpdateFile.FileName);
-				// Guid.Empty is written as an empty attribute so LoadWorkList can map it back.
-				if (item.UpdateFile.JobGuid.CompareTo(Guid.Empty) == 0)
+				writer.WriteStartElement("WorkItems");
+				m_updated = DateTime.Now;
+				writer.WriteAttributeString("updated",m_updated.ToString(DateTimeFormatInfo.InvariantInfo));
+				foreach(WorkItem item in m_list)
 				{
-					writer.WriteAttributeString("jobGuid", "");
-				}
-				else
-				{
-					writer.WriteAttributeString("jobGuid", item.UpdateFile.JobGuid.ToString());
-				}
-				writer.WriteAttributeString("updateStatus", item.UpdateFile.Status.ToString());
-				foreach (UpdateFileInfo fileInfo in item.UpdateResourceFiles)
-				{
-					writer.WriteStartElement("Resource");
-					writer.WriteAttributeString("url", fileInfo.Url);
-					writer.WriteAttributeString("file", fileInfo.FileName);
-					if (fileInfo.JobGuid.CompareTo(Guid.Empty) == 0)
+					writer.WriteStartElement("WorkItem");
+					writer.WriteAttributeString("guid",item.Guid.ToString());
+					writer.WriteAttributeString("applicationName", item.ApplicationName);
+					writer.WriteAttributeString("applicationGuid", item.ApplicationGuid.ToString());
+					writer.WriteAttributeString("fromVersion", item.FromVersion);
+					writer.WriteAttributeString("toVersion", item.ToVersion);
+					writer.WriteAttributeString("status", item.Status.ToString());
+					writer.WriteAttributeString("url", item.UpdateFile.Url);
+					writer.WriteAttributeString("file", item.UpdateFile.FileName);
+					// Guid.Empty is written as an empty attribute so LoadWorkList can map it back.
+					if (item.UpdateFile.JobGuid.CompareTo(Guid.Empty) == 0)
 					{
 						writer.WriteAttributeString("jobGuid", "");
 					}
 					else
 					{
-						writer.WriteAttributeString("jobGuid", fileInfo.JobGuid.ToString());
+						writer.WriteAttributeString("jobGuid", item.UpdateFile.JobGuid.ToString());
 					}
-					writer.WriteAttributeString("status", fileInfo.Status.ToString());
+					writer.WriteAttributeString("updateStatus", item.UpdateFile.Status.ToString());
+					foreach (UpdateFileInfo fileInfo in item.UpdateResourceFiles)
+					{
+						writer.WriteStartElement("Resource");
+						writer.WriteAttributeString("url", fileInfo.Url);
+						writer.WriteAttributeString("file", fileInfo.FileName);
+						if (fileInfo.JobGuid.CompareTo(Guid.Empty) == 0)
+						{
+							writer.WriteAttributeString("jobGuid", "");
+						}
+						else
+						{
+							writer.WriteAttributeString("jobGuid", fileInfo.JobGuid.ToString());
+						}
+						writer.WriteAttributeString("status", fileInfo.Status.ToString());
+						writer.WriteEndElement();
+					}
 					writer.WriteEndElement();
 				}
 				writer.WriteEndElement();
 			}
-			writer.WriteEndElement();
-			writer.Close();
+			finally
+			{
+				writer.Close();
+			}
 			m_path = file;
 			return true;
 		}
