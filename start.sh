@@ -20,6 +20,6 @@ server=$!
 trap 'kill $server' EXIT
 sleep 1
 status=0
-MONO_IOMAP=all MONO_REGISTRY_PATH="$demo/registry" xvfb-run -a mono 002_GalvaZa/bin/Debug/net48/GalvaZa.exe "$@" || status=$?
+MONO_IOMAP=all MONO_REGISTRY_PATH="$demo/registry" xvfb-run -a mono GalvaZa/bin/Debug/net48/GalvaZa.exe "$@" || status=$?
 echo "GalvaZa exit code: $status"
 exit $status
