@@ -21,8 +21,8 @@ namespace Quarinix
             // If there is no form, throw an exception.
             if (f == null)
             {
-                // A root component that is not a Form gives null here, because the 'as' cast is
-                // not used; a non-Form root throws InvalidCastException on the cast above instead.
+                // Only a missing root gives null here: a root that is not a Form throws
+                // InvalidCastException on the cast above.
                 throw new Quarinix.Common.GXException("A Form host must be a top-level form.", null);
             }
         }

@@ -13,7 +13,7 @@ namespace Quarinix
     class GXDesigner : ComponentFormPersisterDesigner
     {
         [System.NonSerialized]
-        private System.ComponentModel.Design.DesignerVerbCollection dvc;
+        private System.ComponentModel.Design.DesignerVerbCollection verbs;
         /// <summary>
         /// Builds the three design-time menu verbs shown on the component's context menu.
         /// </summary>
@@ -25,10 +25,10 @@ namespace Quarinix
             bool cleanup = false;
             try
             {
-                dvc = new System.ComponentModel.Design.DesignerVerbCollection();
-                dvc.Add(new System.ComponentModel.Design.DesignerVerb("About...", this.ShowAbout));
-                dvc.Add(new System.ComponentModel.Design.DesignerVerb("Properties...", this.ShowProperties));
-                dvc.Add(new System.ComponentModel.Design.DesignerVerb("Check for updates...", this.CheckForUpdates));
+                verbs = new System.ComponentModel.Design.DesignerVerbCollection();
+                verbs.Add(new System.ComponentModel.Design.DesignerVerb("About...", this.ShowAbout));
+                verbs.Add(new System.ComponentModel.Design.DesignerVerb("Properties...", this.ShowProperties));
+                verbs.Add(new System.ComponentModel.Design.DesignerVerb("Check for updates...", this.CheckForUpdates));
                 cleanup = true;
             }
             finally
@@ -47,7 +47,7 @@ namespace Quarinix
         {
             get
             {
-                return dvc;
+                return verbs;
             }
         }
 
@@ -57,7 +57,6 @@ namespace Quarinix
         /// </summary>
         public void ShowAbout(object sender, EventArgs e)
         {
-            Exception ex = null;
             if (Component != null)
             {
                 try
@@ -71,11 +70,10 @@ namespace Quarinix
                         null,
                         System.Threading.Thread.CurrentThread.CurrentCulture);
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
                     // Failures are shown to the user and swallowed, so a missing method never
                     // breaks the designer.
-                    ex = ex2;
                     MessageBox.Show(ex.Message);
                 }
             }
@@ -88,7 +86,6 @@ namespace Quarinix
         public void ShowProperties(object sender, EventArgs e)
         {
             object[] args = null;
-            Exception ex = null;
             if (Component != null)
             {
                 try
@@ -105,9 +102,8 @@ namespace Quarinix
                         args,
                         System.Threading.Thread.CurrentThread.CurrentCulture);
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    ex = ex2;
                     MessageBox.Show(ex.Message);
                 }
             }
@@ -118,7 +114,6 @@ namespace Quarinix
         /// </summary>
         public void CheckForUpdates(object sender, EventArgs e)
         {
-            Exception ex = null;
             Quarinix.Common.GXAutoUpdate update = null;
             if (Component != null)
             {
@@ -127,9 +122,8 @@ namespace Quarinix
                     update = new Quarinix.Common.GXAutoUpdate();
                     update.CheckUpdates(System.IntPtr.Zero);
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    ex = ex2;
                     MessageBox.Show(ex.Message);
                 }
             }

@@ -88,17 +88,17 @@ namespace Quarinix.GPRS
 
         string Common.IGXMedia.Name
         {
-            get { return get_MediaName(); }
+            get { return MediaName(); }
         }
 
         string Common.IGXMedia.MediaTypeAsString
         {
-            get { return get_MediaMediaTypeAsString(); }
+            get { return MediaTypeAsString(); }
         }
 
         bool Common.IGXMedia.IsOpen
         {
-            get { return get_MediaIsOpen(); }
+            get { return MediaIsOpen(); }
         }
 
         bool Common.IGXMedia.Properties(nint ParentWindow)
@@ -136,7 +136,7 @@ namespace Quarinix.GPRS
             return MediaProperties(window == null ? 0 : (nint)window.Handle);
         }
 
-        private unsafe void ___Dispose()
+        private unsafe void CloseAndReleaseBase()
         {
             m_media.Close();
             if (m_base != null)
@@ -147,7 +147,7 @@ namespace Quarinix.GPRS
             }
         }
 
-        private unsafe void __Finalise()
+        private unsafe void FreeBase()
         {
             if (m_base != null)
             {

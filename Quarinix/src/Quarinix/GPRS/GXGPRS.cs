@@ -51,7 +51,7 @@ namespace Quarinix.GPRS
                 throw new System.ObjectDisposedException("GXGPRS");
             }
             // m_base points to a cell holding the interface address at pointer width.
-            return (QuarinixGPRSLib.IGXGPRS2*)(void*)(*(nint*)m_base);
+            return (QuarinixGPRSLib.IGXGPRS2*)*(nint*)m_base;
         }
 
         [System.ComponentModel.Description("GXGPRS component sends received data through this method.")]
@@ -105,7 +105,7 @@ namespace Quarinix.GPRS
         [System.ComponentModel.Description("Retrieves a reference to the underlying ActiveX control.")]
         unsafe object Common.IGXComponentHost.GetOcx()
         {
-            return Marshal.GetObjectForIUnknown((IntPtr)(void*)GetBase());
+            return Marshal.GetObjectForIUnknown((IntPtr)GetBase());
         }
 
         /// <summary>
@@ -127,11 +127,9 @@ namespace Quarinix.GPRS
             m_media.LoadSettings(regPath, localMachine);
         }
 
-        private string get_MediaName()
+        private string MediaName()
         {
-            string ptr;
-            ptr = m_media.Name;
-            return ptr;
+            return m_media.Name;
         }
 
         private void Media2OpenMedia()
@@ -155,18 +153,14 @@ namespace Quarinix.GPRS
             m_media.Send(ref data, receiver);
         }
 
-        private string get_MediaMediaTypeAsString()
+        private string MediaTypeAsString()
         {
-            string ptr;
-            ptr = m_media.MediaTypeAsString;
-            return ptr;
+            return m_media.MediaTypeAsString;
         }
 
         string Common.IGXMedia2.GetSettings()
         {
-            string ptr;
-            ptr = m_media.GetSettings();
-            return ptr;
+            return m_media.GetSettings();
         }
 
         void Common.IGXMedia2.SetSettings(string value)
@@ -178,9 +172,7 @@ namespace Quarinix.GPRS
         {
             get
             {
-                string ptr;
-                ptr = m_media.DeviceID;
-                return ptr;
+                return m_media.DeviceID;
             }
             set
             {
@@ -193,9 +185,7 @@ namespace Quarinix.GPRS
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                bool ptr;
-                ptr = m_media.UseDeviceID;
-                return ptr;
+                return m_media.UseDeviceID;
             }
         }
 
@@ -207,40 +197,30 @@ namespace Quarinix.GPRS
             }
             get
             {
-                int ptr;
-                ptr = m_media.LocaleIdentifier;
-                return ptr;
+                return m_media.LocaleIdentifier;
             }
         }
 
         object Common.IGXMedia2.GetAvailableLocaleIdentifiers()
         {
-            object ptr;
-            ptr = m_media.GetAvailableLocaleIdentifiers();
-            return ptr;
+            return m_media.GetAvailableLocaleIdentifiers();
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
         bool Common.IGXMedia2.SendSync(object data, Quarinix.Common.VariantType dataType, object receiver, object replyTerminator, int replyByteCnt, int waitTime, [MarshalAs(UnmanagedType.U1)] bool copyAllData, Quarinix.Common.VariantType replyDataType, ref object replyData)
         {
-            bool ptr;
-            ptr = m_media.SendSync(data, dataType, receiver, replyTerminator, replyByteCnt, waitTime, copyAllData, replyDataType, ref replyData);
-            return ptr;
+            return m_media.SendSync(data, dataType, receiver, replyTerminator, replyByteCnt, waitTime, copyAllData, replyDataType, ref replyData);
         }
 
         object Common.IGXMedia2.GetReplyData(Quarinix.Common.VariantType ReplyDataType)
         {
-            object ptr;
-            ptr = m_media.GetReplyData(ReplyDataType);
-            return ptr;
+            return m_media.GetReplyData(ReplyDataType);
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
         bool Common.IGXMedia2.WaitMoreReplyData(object replyTerminator, int replyByteCnt, int waitTime, [MarshalAs(UnmanagedType.U1)] bool copyAllData, Quarinix.Common.VariantType type, ref object data)
         {
-            bool ptr;
-            ptr = m_media.WaitMoreReplyData(replyTerminator, replyByteCnt, waitTime, copyAllData, type, ref data);
-            return ptr;
+            return m_media.WaitMoreReplyData(replyTerminator, replyByteCnt, waitTime, copyAllData, type, ref data);
         }
 
         bool Common.IGXMedia2.SendSyncComplete
@@ -253,9 +233,7 @@ namespace Quarinix.GPRS
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                bool ptr;
-                ptr = m_media.SendSyncComplete;
-                return ptr;
+                return m_media.SendSyncComplete;
             }
         }
 
@@ -263,9 +241,7 @@ namespace Quarinix.GPRS
         {
             get
             {
-                ulong ptr;
-                ptr = m_media.BytesSent;
-                return ptr;
+                return m_media.BytesSent;
             }
         }
 
@@ -273,9 +249,7 @@ namespace Quarinix.GPRS
         {
             get
             {
-                ulong ptr;
-                ptr = m_media.BytesReceived;
-                return ptr;
+                return m_media.BytesReceived;
             }
         }
 
@@ -292,9 +266,7 @@ namespace Quarinix.GPRS
             }
             get
             {
-                object ptr;
-                ptr = m_media.Owner;
-                return ptr;
+                return m_media.Owner;
             }
         }
 
@@ -303,17 +275,13 @@ namespace Quarinix.GPRS
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                bool ptr;
-                ptr = m_media.IsShareable;
-                return ptr;
+                return m_media.IsShareable;
             }
         }
 
         object Common.IGXMedia2.Validate()
         {
-            object ptr;
-            ptr = m_media.Validate();
-            return ptr;
+            return m_media.Validate();
         }
 
         /// <summary>
@@ -333,9 +301,7 @@ namespace Quarinix.GPRS
         /// </summary>
         nint Common.IGXMedia2.GetInfoWindow(nint Parent, int Interval)
         {
-            nint ptr;
-            ptr = m_media.GetInfoWindow(Parent, Interval);
-            return ptr;
+            return m_media.GetInfoWindow(Parent, Interval);
         }
 
         bool Common.IGXMedia2.Dirty
@@ -348,9 +314,7 @@ namespace Quarinix.GPRS
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                bool ptr;
-                ptr = m_media.Dirty;
-                return ptr;
+                return m_media.Dirty;
             }
         }
 
@@ -359,27 +323,21 @@ namespace Quarinix.GPRS
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                bool ptr;
-                ptr = m_media.IsServer;
-                return ptr;
+                return m_media.IsServer;
             }
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
-        private bool get_MediaIsOpen()
+        private bool MediaIsOpen()
         {
-            bool ptr;
-            ptr = m_media.IsOpen;
-            return ptr;
+            return m_media.IsOpen;
         }
 
         int Common.IGXMedia2.ReplyDataSize
         {
             get
             {
-                int ptr;
-                ptr = m_media.ReplyDataSize;
-                return ptr;
+                return m_media.ReplyDataSize;
             }
         }
 
@@ -394,7 +352,7 @@ namespace Quarinix.GPRS
                 try
                 {
                     // Managed path: runs full cleanup, then base disposal with disposing true.
-                    ___Dispose();
+                    CloseAndReleaseBase();
                 }
                 finally
                 {
@@ -407,7 +365,7 @@ namespace Quarinix.GPRS
                 {
                     // Finalizer path: runs only finalization cleanup and tells the base not to
                     // touch managed state.
-                    __Finalise();
+                    FreeBase();
                 }
                 finally
                 {
