@@ -47,7 +47,6 @@ namespace GalvaZa {
                         if (file.Status == WorkStatus.Loading)
                         {
                             jobId = file.JobGuid;
-                            state = null;
                             jobFound = BITSHelper.GetJobState(ref jobId, out state);
                             if (jobFound && state.State == Bits.BG_JOB_STATE.BG_JOB_STATE_ERROR)
                             {
@@ -171,18 +170,18 @@ namespace GalvaZa {
 
         private bool NeedElevation()
         {
-            bool flag = false;
+            bool needElevation = false;
             if (Environment.OSVersion.Version.Major >= 6)
             {
                 int dwReturnLength = 0;
-                IntPtr zero = IntPtr.Zero;
-                Quarinix.Win32.TOKEN_ELEVATION structure = new Quarinix.Win32.TOKEN_ELEVATION();
-                Quarinix.Win32.Advapi32.OpenProcessToken(Quarinix.Win32.Kernel32.GetCurrentProcess(), 8, ref zero);
-                Quarinix.Win32.Advapi32.GetTokenInformation(zero, 20, ref structure, Marshal.SizeOf(structure), ref dwReturnLength);
-                flag = (structure.TokenIsElevated != 0) ? false : true;
-                Quarinix.Win32.Kernel32.CloseHandle(zero);
+                IntPtr tokenHandle = IntPtr.Zero;
+                Quarinix.Win32.TOKEN_ELEVATION elevation = new Quarinix.Win32.TOKEN_ELEVATION();
+                Quarinix.Win32.Advapi32.OpenProcessToken(Quarinix.Win32.Kernel32.GetCurrentProcess(), 8, ref tokenHandle);
+                Quarinix.Win32.Advapi32.GetTokenInformation(tokenHandle, 20, ref elevation, Marshal.SizeOf(elevation), ref dwReturnLength);
+                needElevation = elevation.TokenIsElevated == 0;
+                Quarinix.Win32.Kernel32.CloseHandle(tokenHandle);
             }
-            return flag;
+            return needElevation;
         }
 
         public bool AllLoaded
@@ -229,15 +228,15 @@ namespace GalvaZa {
         public void SuspendDownloads()
         {
             JobState state;
-            Guid empty = Guid.Empty;
+            Guid jobId;
             foreach (WorkTask task in m_tasks)
             {
                 if ((task.Item.UpdateFile.JobGuid.CompareTo(Guid.Empty) != 0)
                     && (task.Item.UpdateFile.Status == WorkStatus.Loading))
                 {
-                    empty = task.Item.UpdateFile.JobGuid;
-                    if (!BITSHelper.SuspendJob(ref empty) &&
-                        BITSHelper.GetJobState(ref empty, out state))
+                    jobId = task.Item.UpdateFile.JobGuid;
+                    if (!BITSHelper.SuspendJob(ref jobId) &&
+                        BITSHelper.GetJobState(ref jobId, out state))
                     {
                         if (state.State == Bits.BG_JOB_STATE.BG_JOB_STATE_CANCELLED)
                         {
@@ -256,9 +255,9 @@ namespace GalvaZa {
                     if ((info.JobGuid.CompareTo(Guid.Empty) != 0)
                         && (info.Status == WorkStatus.Loading))
                     {
-                        empty = info.JobGuid;
-                        if (!BITSHelper.SuspendJob(ref empty) &&
-                            BITSHelper.GetJobState(ref empty, out state))
+                        jobId = info.JobGuid;
+                        if (!BITSHelper.SuspendJob(ref jobId) &&
+                            BITSHelper.GetJobState(ref jobId, out state))
                         {
                             if (state.State == Bits.BG_JOB_STATE.BG_JOB_STATE_CANCELLED)
                             {
@@ -278,7 +277,7 @@ namespace GalvaZa {
         public void ResumeDownloads()
         {
             JobState state;
-            Guid empty = Guid.Empty;
+            Guid jobId;
             foreach (WorkTask task in m_tasks)
             {
                 if (task.Item.UpdateFile.JobGuid.CompareTo(Guid.Empty) != 0)
@@ -286,9 +285,9 @@ namespace GalvaZa {
                     if ((task.Item.UpdateFile.Status == WorkStatus.Loading) ||
                         (task.Item.UpdateFile.Status == WorkStatus.Suspended))
                     {
-                        empty = task.Item.UpdateFile.JobGuid;
-                        if (!BITSHelper.ResumeJob(ref empty) &&
-                            BITSHelper.GetJobState(ref empty, out state))
+                        jobId = task.Item.UpdateFile.JobGuid;
+                        if (!BITSHelper.ResumeJob(ref jobId) &&
+                            BITSHelper.GetJobState(ref jobId, out state))
                         {
                             if (state.State == Bits.BG_JOB_STATE.BG_JOB_STATE_CANCELLED)
                             {
@@ -310,9 +309,9 @@ namespace GalvaZa {
                         if ((info.Status == WorkStatus.Loading) ||
                             (info.Status == WorkStatus.Suspended))
                         {
-                            empty = info.JobGuid;
-                            if (!BITSHelper.ResumeJob(ref empty) &&
-                                BITSHelper.GetJobState(ref empty, out state))
+                            jobId = info.JobGuid;
+                            if (!BITSHelper.ResumeJob(ref jobId) &&
+                                BITSHelper.GetJobState(ref jobId, out state))
                             {
                                 if (state.State == Bits.BG_JOB_STATE.BG_JOB_STATE_CANCELLED)
                                 {
@@ -352,24 +351,24 @@ namespace GalvaZa {
 
         public void CancelDownloads()
         {
-            List<UpdateFileInfo> list = new List<UpdateFileInfo>();
+            List<UpdateFileInfo> files = new List<UpdateFileInfo>();
             foreach (WorkTask task in m_tasks)
             {
-                list.Add(task.Item.UpdateFile);
+                files.Add(task.Item.UpdateFile);
                 foreach (UpdateFileInfo info in
                     task.Item.UpdateResourceFiles)
                 {
-                    list.Add(info);
+                    files.Add(info);
                 }
             }
             Guid jobId = Guid.Empty;
-            foreach (UpdateFileInfo info2 in list)
+            foreach (UpdateFileInfo file in files)
             {
-                jobId = info2.JobGuid;
+                jobId = file.JobGuid;
                 if (jobId.CompareTo(Guid.Empty) != 0)
                 {
-                    if ((info2.Status == WorkStatus.Loading) ||
-                        (info2.Status == WorkStatus.Suspended))
+                    if ((file.Status == WorkStatus.Loading) ||
+                        (file.Status == WorkStatus.Suspended))
                     {
                         try
                         {
@@ -382,44 +381,44 @@ namespace GalvaZa {
                 }
             }
             string path;
-            string str3;
-            List<WorkTask> list2 = new List<WorkTask>();
-            foreach (WorkTask task2 in m_tasks)
+            string filePath;
+            List<WorkTask> removed = new List<WorkTask>();
+            foreach (WorkTask task in m_tasks)
             {
-                if (task2.Item.Status != WorkStatus.Installing)
+                if (task.Item.Status != WorkStatus.Installing)
                 {
                     try
                     {
-                        path = System.IO.Path.Combine(m_baseDirectory, task2.Item.Guid.ToString());
-                        str3 = GetItemFilePath(path, task2.Item.UpdateFile.FileName);
-                        if (System.IO.File.Exists(str3))
+                        path = System.IO.Path.Combine(m_baseDirectory, task.Item.Guid.ToString());
+                        filePath = GetItemFilePath(path, task.Item.UpdateFile.FileName);
+                        if (System.IO.File.Exists(filePath))
                         {
-                            System.IO.File.Delete(str3);
+                            System.IO.File.Delete(filePath);
                         }
                         foreach (UpdateFileInfo file in
-                            task2.Item.UpdateResourceFiles)
+                            task.Item.UpdateResourceFiles)
                         {
-                            str3 = GetItemFilePath(path, file.FileName);
-                            if (System.IO.File.Exists(str3))
+                            filePath = GetItemFilePath(path, file.FileName);
+                            if (System.IO.File.Exists(filePath))
                             {
-                                System.IO.File.Delete(str3);
+                                System.IO.File.Delete(filePath);
                             }
                         }
                         if (System.IO.Directory.Exists(path))
                         {
                             System.IO.Directory.Delete(path);
                         }
-                        list2.Add(task2);
+                        removed.Add(task);
                     }
                     catch
                     {
                     }
                 }
             }
-            foreach (WorkTask task3 in list2)
+            foreach (WorkTask task in removed)
             {
-                m_tasks.Remove(task3);
-                m_list.List.Remove(task3.Item);
+                m_tasks.Remove(task);
+                m_list.List.Remove(task.Item);
             }
         }
 
@@ -435,19 +434,19 @@ namespace GalvaZa {
                         break;
                     }
                 }
-                List<UpdateFileInfo> list = new List<UpdateFileInfo>();
-                list.Add(item.UpdateFile);
+                List<UpdateFileInfo> files = new List<UpdateFileInfo>();
+                files.Add(item.UpdateFile);
                 foreach (UpdateFileInfo info in item.UpdateResourceFiles)
                 {
-                    list.Add(info);
+                    files.Add(info);
                 }
-                foreach (UpdateFileInfo info2 in list)
+                foreach (UpdateFileInfo file in files)
                 {
-                    if (info2.JobGuid.CompareTo(Guid.Empty) != 0)
+                    if (file.JobGuid.CompareTo(Guid.Empty) != 0)
                     {
                         try
                         {
-                            Guid jobId = info2.JobGuid;
+                            Guid jobId = file.JobGuid;
                             BITSHelper.CancelJob(ref jobId);
                         }
                         catch
@@ -459,26 +458,26 @@ namespace GalvaZa {
                 {
                     string path = System.IO.Path.Combine(m_baseDirectory,
                         item.Guid.ToString());
-                    string str2 = GetItemFilePath(path,
+                    string filePath = GetItemFilePath(path,
                         item.UpdateFile.FileName);
-                    if (System.IO.File.Exists(str2))
+                    if (System.IO.File.Exists(filePath))
                     {
                         try
                         {
-                            System.IO.File.Delete(str2);
+                            System.IO.File.Delete(filePath);
                         }
                         catch
                         {
                         }
                     }
-                    foreach (UpdateFileInfo info3 in item.UpdateResourceFiles)
+                    foreach (UpdateFileInfo file in item.UpdateResourceFiles)
                     {
-                        str2 = GetItemFilePath(path, info3.FileName);
-                        if (System.IO.File.Exists(str2))
+                        filePath = GetItemFilePath(path, file.FileName);
+                        if (System.IO.File.Exists(filePath))
                         {
                             try
                             {
-                                System.IO.File.Delete(str2);
+                                System.IO.File.Delete(filePath);
                             }
                             catch
                             {
@@ -516,22 +515,22 @@ namespace GalvaZa {
             {
                 if (item.UpdateFile.Status == status)
                 {
-                    bool flag = true;
-                    bool flag2 = false;
+                    bool allInStatus = true;
+                    bool resourceNotLoaded = false;
                     foreach (UpdateFileInfo info in item.UpdateResourceFiles)
                     {
-                        flag2 = info.Status == WorkStatus.NotLoaded;
+                        resourceNotLoaded = info.Status == WorkStatus.NotLoaded;
                         if (info.Status != status)
                         {
-                            flag = false;
+                            allInStatus = false;
                             break;
                         }
                     }
-                    if (flag)
+                    if (allInStatus)
                     {
                         item.Status = status;
                     }
-                    else if (flag2)
+                    else if (resourceNotLoaded)
                     {
                         item.Status = WorkStatus.NotLoaded;
                     }
@@ -543,7 +542,7 @@ namespace GalvaZa {
         {
             try
             {
-                Guid empty = Guid.Empty;
+                Guid jobId = Guid.Empty;
                 string destPath = System.IO.Path.Combine(m_baseDirectory, task.Item.Guid.ToString());
                 if (!System.IO.Directory.Exists(destPath))
                 {
@@ -552,22 +551,22 @@ namespace GalvaZa {
                 destPath = GetItemFilePath(destPath, task.Item.UpdateFile.FileName);
                 if (task.Item.UpdateFile.Status == WorkStatus.NotLoaded)
                 {
-                    BITSHelper.BeginDownload(task.Item.UpdateFile.Url, destPath, out empty);
+                    BITSHelper.BeginDownload(task.Item.UpdateFile.Url, destPath, out jobId);
                     task.Item.UpdateFile.Status = WorkStatus.Loading;
-                    task.Item.UpdateFile.JobGuid = empty;
+                    task.Item.UpdateFile.JobGuid = jobId;
                 }
                 foreach (UpdateFileInfo file in
                     task.Item.UpdateResourceFiles)
                 {
-                    empty = Guid.Empty;
+                    jobId = Guid.Empty;
                     destPath = System.IO.Path.Combine(m_baseDirectory,
                         task.Item.Guid.ToString());
                     destPath = GetItemFilePath(destPath, file.FileName);
                     if (file.Status == WorkStatus.NotLoaded)
                     {
-                        BITSHelper.BeginDownload(file.Url, destPath, out empty);
+                        BITSHelper.BeginDownload(file.Url, destPath, out jobId);
                         file.Status = WorkStatus.Loading;
-                        file.JobGuid = empty;
+                        file.JobGuid = jobId;
                     }
                 }
             }
@@ -577,15 +576,15 @@ namespace GalvaZa {
             }
         }
 
-        protected void CheckBITSJobState(UpdateFileInfo task)
+        protected void CheckBITSJobState(UpdateFileInfo file)
         {
-            if (task.Status == WorkStatus.Loaded)
+            if (file.Status == WorkStatus.Loaded)
                 return;
             try
             {
-                Guid guid = task.JobGuid;
-                WorkStatus status = task.Status;
-                JobState state = null;
+                Guid guid = file.JobGuid;
+                WorkStatus status = file.Status;
+                JobState state;
                 if (BITSHelper.GetJobState(ref guid, out state))
                 {
                     if ((status == WorkStatus.Loading) ||
@@ -594,18 +593,18 @@ namespace GalvaZa {
                         if ((state.State == Bits.BG_JOB_STATE.BG_JOB_STATE_TRANSFERRING) ||
                             (state.State == Bits.BG_JOB_STATE.BG_JOB_STATE_TRANSFERRED))
                         {
-                            task.BytesTransferred = state.Progress.BytesTransferred;
-                            task.BytesTotal = state.Progress.BytesTotal;
+                            file.BytesTransferred = state.Progress.BytesTransferred;
+                            file.BytesTotal = state.Progress.BytesTotal;
                         }
                         if ((state.State == Bits.BG_JOB_STATE.BG_JOB_STATE_QUEUED) ||
                             (state.State == Bits.BG_JOB_STATE.BG_JOB_STATE_CONNECTING) ||
                             (state.State == Bits.BG_JOB_STATE.BG_JOB_STATE_TRANSFERRING))
                         {
-                            task.Status = WorkStatus.Loading;
+                            file.Status = WorkStatus.Loading;
                         }
                         else if (state.State == Bits.BG_JOB_STATE.BG_JOB_STATE_SUSPENDED)
                         {
-                            task.Status = WorkStatus.Suspended;
+                            file.Status = WorkStatus.Suspended;
                         }
                         else
                         {
@@ -620,30 +619,30 @@ namespace GalvaZa {
                                 }
                                 finally
                                 {
-                                    task.JobGuid = Guid.Empty;
-                                    task.Status = WorkStatus.NotLoaded;
+                                    file.JobGuid = Guid.Empty;
+                                    file.Status = WorkStatus.NotLoaded;
                                     throw new Exception("Failed to download file.");
                                 }
                             }
                             else if (state.State == Bits.BG_JOB_STATE.BG_JOB_STATE_TRANSFERRED)
                             {
                                 BITSHelper.CompleteJob(ref guid);
-                                task.Status = WorkStatus.Loaded;
+                                file.Status = WorkStatus.Loaded;
                             }
                         }
                     }
                 }
                 else
                 {
-                    task.Status = WorkStatus.NotLoaded;
-                    task.JobGuid = Guid.Empty;
-                    task.BytesTransferred = 0L;
-                    task.BytesTotal = 0L;
+                    file.Status = WorkStatus.NotLoaded;
+                    file.JobGuid = Guid.Empty;
+                    file.BytesTransferred = 0L;
+                    file.BytesTotal = 0L;
                 }
             }
             catch (Exception e)
             {
-                m_errorInfo = new ProcessorErrorInfo(task, e, ProcessorTask.CheckTaskState);
+                m_errorInfo = new ProcessorErrorInfo(file, e, ProcessorTask.CheckTaskState);
             }
         }
 
@@ -693,7 +692,7 @@ namespace GalvaZa {
                 {
                     task.Item.Status = WorkStatus.Installed;
                 }
-                else if (exitCode == 0x662)
+                else if (exitCode == 1602)
                 {
                     task.Item.Status = WorkStatus.Loaded;
                 }
@@ -840,17 +839,12 @@ namespace GalvaZa {
         public static bool GetJobState(ref Guid jobId, out JobState state)
         {
             Trace.WriteLine("BITSHelper.GetJobState");
-            bool flag = false;
+            bool found = false;
             state = new JobState();
             Bits.IBackgroundCopyManager bitsManager = null;
             Bits.IBackgroundCopyJob job = null;
             Bits.BG_JOB_STATE pState = Bits.BG_JOB_STATE.BG_JOB_STATE_ERROR;
-            _BG_JOB_PROGRESS pProgress = new _BG_JOB_PROGRESS();
-            pProgress.BytesTotal = 0;
-            pProgress.BytesTransferred = 0;
-            pProgress.FilesTotal = 0;
-            pProgress.FilesTransferred = 0;
-            _BG_JOB_PROGRESS pProgress2 = pProgress;
+            _BG_JOB_PROGRESS pProgress;
             try
             {
                 bitsManager = (Bits.IBackgroundCopyManager)new Bits.BackgroundCopyManager();
@@ -858,10 +852,10 @@ namespace GalvaZa {
                 if (job != null)
                 {
                     job.GetState(out pState);
-                    job.GetProgress(out pProgress2);
+                    job.GetProgress(out pProgress);
                     state.State = pState;
-                    state.Progress = pProgress2;
-                    flag = true;
+                    state.Progress = pProgress;
+                    found = true;
                 }
             }
             catch
@@ -878,13 +872,13 @@ namespace GalvaZa {
                     Marshal.ReleaseComObject(bitsManager);
                 }
             }
-            return flag;
+            return found;
         }
 
         public static bool CompleteJob(ref Guid jobId)
         {
             Trace.WriteLine("BITSHelper.CompleteJob");
-            bool flag = false;
+            bool completed = false;
             Bits.IBackgroundCopyManager bitsManager = null;
             Bits.IBackgroundCopyJob job = null;
             Bits.BG_JOB_STATE pState = Bits.BG_JOB_STATE.BG_JOB_STATE_ERROR;
@@ -897,7 +891,7 @@ namespace GalvaZa {
                     job.GetState(out pState);
                     if (pState == Bits.BG_JOB_STATE.BG_JOB_STATE_TRANSFERRED)
                     {
-                        flag = true;
+                        completed = true;
                         job.Complete();
                     }
                 }
@@ -921,13 +915,13 @@ namespace GalvaZa {
                     Marshal.ReleaseComObject(bitsManager);
                 }
             }
-            return flag;
+            return completed;
         }
 
         public static bool CancelJob(ref Guid jobId)
         {
             Trace.WriteLine("BITSHelper.CancelJob");
-            bool flag = false;
+            bool cancelled = false;
             Bits.IBackgroundCopyManager bitsManager = null;
             Bits.IBackgroundCopyJob job = null;
             Bits.BG_JOB_STATE pState = Bits.BG_JOB_STATE.BG_JOB_STATE_ERROR;
@@ -940,7 +934,7 @@ namespace GalvaZa {
                     job.GetState(out pState);
                     if (pState != Bits.BG_JOB_STATE.BG_JOB_STATE_CANCELLED)
                     {
-                        flag = true;
+                        cancelled = true;
                         job.Cancel();
                     }
                 }
@@ -964,13 +958,13 @@ namespace GalvaZa {
                     Marshal.ReleaseComObject(bitsManager);
                 }
             }
-            return flag;
+            return cancelled;
         }
 
         public static bool SuspendJob(ref Guid jobId)
         {
             Trace.WriteLine("BITSHelper.SuspendJob");
-            bool flag = false;
+            bool suspended = false;
             Bits.IBackgroundCopyManager bitsManager = null;
             Bits.IBackgroundCopyJob job = null;
             Bits.BG_JOB_STATE pState = Bits.BG_JOB_STATE.BG_JOB_STATE_ERROR;
@@ -987,7 +981,7 @@ namespace GalvaZa {
                         (pState == Bits.BG_JOB_STATE.BG_JOB_STATE_TRANSIENT_ERROR))
                     {
                         job.Suspend();
-                        flag = true;
+                        suspended = true;
                     }
                 }
             }
@@ -1005,13 +999,13 @@ namespace GalvaZa {
                     Marshal.ReleaseComObject(bitsManager);
                 }
             }
-            return flag;
+            return suspended;
         }
 
         public static bool ResumeJob(ref Guid jobId)
         {
             Trace.WriteLine("BITSHelper.ResumeJob");
-            bool flag = false;
+            bool resumed = false;
             Bits.IBackgroundCopyManager bitsManager = null;
             Bits.IBackgroundCopyJob job = null;
             Bits.BG_JOB_STATE pState = Bits.BG_JOB_STATE.BG_JOB_STATE_ERROR;
@@ -1024,7 +1018,7 @@ namespace GalvaZa {
                     job.GetState(out pState);
                     if (pState == Bits.BG_JOB_STATE.BG_JOB_STATE_SUSPENDED)
                     {
-                        flag = true;
+                        resumed = true;
                         job.Resume();
                     }
                 }
@@ -1043,7 +1037,7 @@ namespace GalvaZa {
                     Marshal.ReleaseComObject(bitsManager);
                 }
             }
-            return flag;
+            return resumed;
         }
 
         private static Bits.IBackgroundCopyJob GetJob(Bits.IBackgroundCopyManager bitsManager, ref Guid jobId)
@@ -1117,31 +1111,31 @@ namespace GalvaZa {
 
         public int GetProgress()
         {
-            double num = 0.0;
-            double num2 = 0.0;
-            double num3 = 0.0;
+            double bytesTotal = 0.0;
+            double bytesTransferred = 0.0;
+            double filesLoaded = 0.0;
             List<UpdateFileInfo> files = new List<UpdateFileInfo>(UpdateResourceFiles);
             files.Insert(0, UpdateFile);
             foreach (UpdateFileInfo info in files)
             {
-                num += info.BytesTotal;
-                num2 += (double)info.BytesTransferred;
+                bytesTotal += info.BytesTotal;
+                bytesTransferred += info.BytesTransferred;
                 if (info.Status == WorkStatus.Loaded)
                 {
-                    num3 += 1.0;
+                    filesLoaded += 1.0;
                 }
             }
-            double num4 = (num == 0.0) ? 0.0 : (num2 / num);
-            if (num4 != 1.0)
+            double progress = (bytesTotal == 0.0) ? 0.0 : (bytesTransferred / bytesTotal);
+            if (progress != 1.0)
             {
-                num4 *= 100.0 / files.Count;
+                progress *= 100.0 / files.Count;
             }
             else
             {
-                num4 = 0.0;
+                progress = 0.0;
             }
-            num4 += (double)((num3 * 100.0) / files.Count);
-            return Convert.ToInt32(num4);
+            progress += (filesLoaded * 100.0) / files.Count;
+            return Convert.ToInt32(progress);
         }
     }
 }
