@@ -139,7 +139,7 @@ namespace GalvaZa
             this.btnSuspendResume.TabIndex = 11;
             this.btnSuspendResume.Text = "Suspend/Resume";
             this.btnSuspendResume.UseVisualStyleBackColor = true;
-            this.btnSuspendResume.Click += new EventHandler(this.btnSuspendResume_Click_1);
+            this.btnSuspendResume.Click += new EventHandler(this.btnSuspendResume_Click);
             // 
             // UpdatesListView
             // 
@@ -171,7 +171,7 @@ namespace GalvaZa
             this.Name = "DownloaderForm";
             this.Text = "Quarinix Update Manager";
             this.Load += new EventHandler(this.DownloaderForm_Load);
-            this.Resize += new EventHandler(this.MainForm_Resize);
+            this.Resize += new EventHandler(this.DownloaderForm_Resize);
             this.SystemTrayMenu.ResumeLayout(false);
             this.ResumeLayout(false);
         }
@@ -182,7 +182,7 @@ namespace GalvaZa
             // Required for Windows Form Designer support
             //
             InitializeComponent();
-            ExitMenuItem.Text = GalvaZa.Properties.Resources.ExitSysTrayMenuItemTxt; ;
+            ExitMenuItem.Text = GalvaZa.Properties.Resources.ExitSysTrayMenuItemTxt;
             // m_processor is still null here, so the suspend/resume button starts disabled.
             UpdateUITexts();
             CreateListViewColumns();
@@ -722,10 +722,9 @@ namespace GalvaZa
                 {
                     btnSuspendResume.Enabled = false;
                     btnCancel.Enabled = false;
-                    // Index 1 is ExitMenuItem, given the order the tray menu items are added. Once
-                    // everything is loaded and installing, suspend, cancel and exit are all
+                    // Once everything is loaded and installing, suspend, cancel and exit are all
                     // disabled.
-                    SystemTrayMenu.Items[1].Enabled = false;
+                    ExitMenuItem.Enabled = false;
                     SystemTrayIcon.Text = GalvaZa.Properties.Resources.SystreyInstallingTxt;
 
                     // There is no return after Close here, so the list refresh and the save below
@@ -814,7 +813,7 @@ namespace GalvaZa
             Close();
         }
 
-        private void MainForm_Resize(object sender, EventArgs e)
+        private void DownloaderForm_Resize(object sender, EventArgs e)
         {
             //If Quarinix Downloader UI is minimized.
             if (FormWindowState.Minimized == WindowState)
@@ -868,7 +867,7 @@ namespace GalvaZa
             HideWindow();
         }
 
-        private void btnSuspendResume_Click_1(object sender, EventArgs e)
+        private void btnSuspendResume_Click(object sender, EventArgs e)
         {
             if (m_processor != null)
             {

@@ -15,10 +15,10 @@ namespace Quarinix.Win32
         public static extern bool OpenProcessToken(IntPtr ProcessHandle, int DesiredAccess, ref IntPtr TokenHandle);
 
         /// <summary>
-        /// tokeInfoLength must be the size of TOKEN_ELEVATION. reqLength receives the size actually
+        /// tokenInfoLength must be the size of TOKEN_ELEVATION. reqLength receives the size actually
         /// needed.
         /// </summary>
         [DllImport("advapi32")]
-        public static extern bool GetTokenInformation(IntPtr hToken, uint tokenInfoClass, ref TOKEN_ELEVATION TokenInformation, int tokeInfoLength, ref int reqLength);
+        public static extern bool GetTokenInformation(IntPtr hToken, uint tokenInfoClass, ref TOKEN_ELEVATION TokenInformation, int tokenInfoLength, ref int reqLength);
     }
 }
